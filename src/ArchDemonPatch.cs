@@ -6,7 +6,7 @@ using Characters;
 using Characters.Cooldowns;
 using Characters.Gear.Quintessences;
 using Characters.Player;
-using Characters.Stat;
+using static Characters.Stat;
 using HarmonyLib;
 using Services;
 using Singletons;

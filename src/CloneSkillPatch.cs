@@ -163,7 +163,7 @@ namespace StrongerItems
         /// player, carrying the original projectile if there is one. For example, base 40 with
         /// scale 1.0 stays 40.
         /// </summary>
-        private static Damage Rebuild(in Damage d, Character player, bool forceMelee, double scale)
+        internal static Damage Rebuild(in Damage d, Character player, bool forceMelee, double scale)
         {
             var oldAtt = d.attacker;
             var newAtt = ReferenceEquals(oldAtt.character, player)

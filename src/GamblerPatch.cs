@@ -15,7 +15,7 @@ using Characters.Abilities;
 using Characters.Abilities.Weapons.Gambler;
 using Characters.Gear.Weapons.Gauges;
 using Characters.Operations.Decorator;
-using Characters.Stat;
+using static Characters.Stat;
 using HarmonyLib;
 using UnityEngine;
 

@@ -8,7 +8,7 @@ using Characters.Gear.Weapons;
 using Configs;
 using Characters.Operations.Attack;
 using Characters.Operations;
-using Characters.Stat;
+using static Characters.Stat;
 using GameResources;
 using HarmonyLib;
 using UnityEngine;

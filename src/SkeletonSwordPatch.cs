@@ -14,7 +14,7 @@ using System.Reflection;
 using Characters;
 using Characters.Abilities;
 using Characters.Abilities.Weapons.Skeleton_Sword;
-using Characters.Damage;
+using static Characters.Damage;
 using Characters.Player;
 using HarmonyLib;
 using UnityEngine;

@@ -5,7 +5,7 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Characters;
 using Characters.Player;
-using Characters.Stat;
+using static Characters.Stat;
 using Characters.Gear;
 using Characters.Gear.Bonuses;
 using Characters.Gear.Items;
