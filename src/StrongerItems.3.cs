@@ -25,7 +25,6 @@ using Level;
 using Level.Chapter.Tower;
 using Platforms;
 using Singletons;
-using PlayerInput;
 using Steam;
 using UI.Adventure;
 using UI.Upgrades;

@@ -50,13 +50,11 @@ namespace Characters.Projectiles.Enemy { internal class __NsMarker { } }
 namespace Characters.Projectiles.Movements { internal class __NsMarker { } }
 namespace Configs { internal class __NsMarker { } }
 namespace Data { internal class __NsMarker { } }
-namespace Data.GameData { internal class __NsMarker { } }
 namespace FX { internal class __NsMarker { } }
 namespace GameResources { internal class __NsMarker { } }
 namespace Level { internal class __NsMarker { } }
 namespace Level.Chapter.Tower { internal class __NsMarker { } }
 namespace Platforms { internal class __NsMarker { } }
-namespace PlayerInput { internal class __NsMarker { } }
 namespace Plugins.Common { internal class __NsMarker { } }
 namespace Plugins.Singletons { internal class __NsMarker { } }
 namespace Runnables { internal class __NsMarker { } }

@@ -1,0 +1,68 @@
+using System;
+using Characters;
+using Characters.Gear.Items;
+using HarmonyLib;
+using UnityEngine;
+
+namespace StrongerItems
+{
+    /// <summary>
+    /// 魔法怀表 (MagicalPocketWatch)：持有期间额外 +40% 魔法攻击力（加算，PercentPoint）。
+    /// 道具第一次被装上时登记 Ticker；Tick 按是否持有挂上或摘下这份 Values。
+    /// </summary>
+    internal static class MagicalPocketWatchPatch
+    {
+        internal const string ItemName = "MagicalPocketWatch";
+        internal const double MagicBonus = 0.40;
+        private static Character _owner;
+        private static Stat.Values _values;
+        private static float _next;
+
+        [HarmonyPostfix, HarmonyPatch(typeof(Item), "SetOwner")]
+        private static void StartWatching(Item __instance)
+        {
+            try
+            {
+                if (__instance == null || __instance.name == null || __instance.name.IndexOf(ItemName, StringComparison.OrdinalIgnoreCase) < 0) return;
+                Ticker.Register(Tick);
+            }
+            catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] magical pocket watch register failed: " + e); }
+        }
+
+        private static void Tick(float _)
+        {
+            try
+            {
+                if (Time.time < _next) return;
+                _next = Time.time + 0.25f;
+                Character pl = ItemCopies.CurrentPlayer();
+                bool held = pl != null && pl.stat != null && ItemCopies.Count(pl, ItemName) > 0;
+                // 换了玩家或不再持有：先摘掉旧的
+                if (_values != null && (!held || _owner != pl))
+                {
+                    if (_owner != null && _owner.stat != null) { _owner.stat.DetachValues(_values); _owner.stat.Update(); }
+                    _values = null;
+                    Probe.Append("magical pocket watch: 魔法攻击力 +40% 已移除");
+                }
+                if (!held || _values != null) return;
+                _values = new Stat.Values(new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage, MagicBonus));
+                _owner = pl;
+                pl.stat.AttachValues(_values);
+                pl.stat.Update();
+                Probe.Append("magical pocket watch: 魔法攻击力 +" + (MagicBonus * 100).ToString("0") + "%（加算）已挂到 '" + pl.name + "'");
+            }
+            catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] magical pocket watch tick failed: " + e); }
+        }
+
+        internal static void SelfCheck()
+        {
+            try
+            {
+                bool ok = AccessTools.Method(typeof(Item), "SetOwner") != null;
+                Probe.Append("self-check magical pocket watch: Item.SetOwner=" + (ok ? "ok" : "MISSING") + " -> " + (ok ? "PASS" : "FAIL")
+                    + "（PercentPoint MagicAttackDamage +" + MagicBonus.ToString("0.##") + "，当前" + (_values != null ? "已挂" : "未挂") + "）");
+            }
+            catch (Exception e) { Probe.Append("self-check magical pocket watch failed: " + e.Message); }
+        }
+    }
+}
