@@ -13,6 +13,8 @@ namespace Singletons
             {
                 if (_instance == null || (_instance is Object o && o == null))
                     _instance = Object.FindObjectOfType(typeof(T)) as T;
+                if (_instance == null && !typeof(T).IsAbstract)
+                    _instance = new GameObject(typeof(T).Name).AddComponent(typeof(T)) as T;
                 return _instance;
             }
             set => _instance = value;
@@ -27,6 +29,11 @@ namespace Services
         public static bool quitting;
 
         public Level.LevelManager levelManager;
+
+        private void Awake()
+        {
+            if (levelManager == null) levelManager = gameObject.AddComponent<Level.LevelManager>();
+        }
     }
 }
 
