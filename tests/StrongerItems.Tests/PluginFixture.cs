@@ -26,6 +26,9 @@ namespace StrongerItems.Tests
             ProbeText = File.ReadAllText(ProbePath);
         }
 
+        /// <summary>Touching this class starts the plugin once.</summary>
+        public static void Ensure() { }
+
         public static string ProbePath => Path.Combine(Root, "BepInEx", "strongeritems-probe.log");
 
         public static string ConfigPath => Path.Combine(Root, "BepInEx", "config", "StrongerItems.cfg");
