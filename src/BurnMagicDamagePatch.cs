@@ -2,7 +2,7 @@
  * Increases the magic damage a burning character receives. InstallPatches adds
  * AmplifyIncomingMagicDamage as a prefix on Health.TakeDamage(ref Damage, out double), so it works
  * on the victim side whatever the source of the damage. For a magic hit on a victim whose status
- * is currently applying Burn, the prefix multiplies the damage's percentMultiplier by
+ * is currently applying Burn, while the player holds a chest, the prefix multiplies the damage's percentMultiplier by
  * MultiplierFor of the count from ChestOfFlamesPatch.CountHeld. _installed records whether the
  * patch was placed, so SelfCheck can report it.
  */
@@ -15,7 +15,7 @@ using UnityEngine;
 
 namespace StrongerItems
 {
-    // 需求：目标处于 CharacterStatus.Kind.Burn 的时候，魔法伤害提升；每持有一件 [火焰胸甲] 再额外提升 10%。
+    // 需求：持有 [火焰胸甲] 期间，目标处于 CharacterStatus.Kind.Burn 的时候，魔法伤害提升；每持有一件 [火焰胸甲] 再额外提升 10%。
     // 实现：给 Health.TakeDamage(ref Damage, out double) 挂一个 prefix——
     //   受害者正在燃烧（CharacterStatus.IsApplying(CharacterStatus.Kind.Burn)）
     //   且入伤害是魔法（damage.attribute == Damage.Attribute.Magic）的时候，
@@ -97,6 +97,7 @@ namespace StrongerItems
                 // The chest count is read on every qualifying hit, so picking up or dropping a
                 // chest changes the multiplier immediately.
                 int n = ChestOfFlamesPatch.CountHeld();
+                if (n <= 0) return; // 只在持有期间生效
                 double m = MultiplierFor(n);
                 double before = damage.percentMultiplier;
                 // Multiplies the existing value rather than replacing it. For example, a

@@ -83,9 +83,10 @@ namespace StrongerItems
 
                 // Keeper first, then the badge tick, in that order,
                 // so the damage hook is in place before the badge reads anything.
+                // The keeper follows the current player, so the callback registers once.
                 Ticker.Register(_ =>
                     SubscriptionKeeper.KeepAlivePriority(
-                        __instance,
+                        _player,
                         "onGiveDamage",
                         typeof(GiveDamageDelegate),
                         (RefFunc<ITarget, Damage, bool>)HandleGiveDamage,

@@ -371,7 +371,7 @@ namespace StrongerItems
             ["item/GlacierBreaker/desc"] = "造成结冰（含刷新结冰）时：该敌人受到的魔法伤害 1.3 倍 持续 3 秒；并对它造成 20~40 点魔法伤害（其血量低于 50% 时 +50%，0.1 秒冷却）",
             ["item/TheChosenWarriorsArmor/desc"] = "进入地图获得最大生命值 10% 护盾，首领地图 40%（上限 100%）；每点总护盾 +1% 物理/魔法攻击力；无条件获得 50% 正面减伤",
             ["item/TheChosenHerosCirclet/desc"] = "生命值降到 30% 或以下触发「战无不胜」；结束后按期间造成的物理伤害回血，回血量上限为最大生命值的 60%",
-            ["item/SymbolOfToughness/desc"] = "受攻击后向攻击者发射冲击波；基础伤害 = 当前护盾点数 × 5（不再按护盾量加成倍率），并取物理/魔法攻击力较高一方缩放",
+            ["item/SymbolOfToughness/desc"] = "受攻击后向攻击者发射冲击波；基础伤害 = 当前护盾点数 × 10（不再按护盾量加成倍率），并取物理/魔法攻击力较高一方缩放",
             ["item/OliveTreeCudgel/desc"] = "物理/魔法谁高就按谁走：魔法更高时勇气刻印变智慧；第二试炼的地震伤害与第三试炼的攻击力加成也取较高一方",
             ["item/TheChosenThiefsTwinSwords/desc"] = "持续期间额外 +70% 物理/魔法攻击力（每持有一件单独叠加）；同一敌人 15 秒后可再次触发（不再要求满血）；取消记录伤害上限",
             ["item/DeathShadowSpirit/desc"] = "精灵出手间隔减半（更快出手）",

@@ -280,6 +280,7 @@ namespace StrongerItems
         {
             if (c == null) return false;
             Characters.Character.Type t = c.type;
+            if (t == Characters.Character.Type.Player || t == Characters.Character.Type.PlayerMinion) return false;
             if (t == Characters.Character.Type.Tamed) return false;
             if (t == Characters.Character.Type.Object) return false;
             if (t == Characters.Character.Type.Pet) return false;

@@ -344,6 +344,14 @@ namespace StrongerItems
                     return true;
                 }
 
+                // A pickup before the run's first tick starts the run's ledger, so that tick keeps it.
+                var owner = __instance.owner;
+                if (owner != null && owner.GetInstanceID() != _playerId)
+                {
+                    _playerId = owner.GetInstanceID();
+                    Ammo.Clear();
+                }
+
                 var map = FindByKey(__instance, key);
                 var gauge = Gauge(__instance);
                 if (map == null || gauge == null)
@@ -374,11 +382,12 @@ namespace StrongerItems
                         double otherAmount;
                         if (!Ammo.TryGetValue(k, out otherAmount))
                         {
-                            otherAmount = 0.0;
+                            // The gun in hand that no tick has synced yet starts from its live bar.
+                            otherAmount = string.Equals(k, KeyOf(Current(__instance)), StringComparison.OrdinalIgnoreCase) ? gauge.currentValue : 0.0;
                         }
                         // Refill is min(max, stored + max × 0.1). With a maximum of 30: stored 25
-                        // gives 28, stored 29 gives 30, and a gun with no entry starts from 0 and
-                        // gets 3. Every keyed gun in the map gets an entry this way, including
+                        // gives 28, stored 29 gives 30, and any other gun with no entry starts from
+                        // 0 and gets 3. Every keyed gun in the map gets an entry this way, including
                         // guns never picked up. Once its share exceeds 0.5, Cycle will offer it.
                         var refillAmount = Math.Min(otherMax, otherAmount + otherMax * OtherGunRefillRatio);   // 补 10%（记账）
                         // Guns already at maximum are not counted as refilled.
@@ -716,8 +725,8 @@ namespace StrongerItems
                 }
 
                 // A different player instance ID is treated as a new run, and the ledger starts
-                // empty. Because ResetRun zeroes _playerId, the next tick after it also counts as
-                // a new run.
+                // empty. Because ResetRun zeroes _playerId, the next tick (or pickup) after it also
+                // counts as a new run.
                 var id = pl.GetInstanceID();
                 var newRun = id != _playerId;
                 if (newRun)

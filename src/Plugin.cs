@@ -177,7 +177,7 @@ namespace StrongerItems
             InstallPatches("PrismSuperPartPatch", () => harmony.PatchAll(typeof(PrismSuperPartPatch)));
             InstallPatches("ChimerasFangPatch", () => ChimerasFangPatch.Install(harmony));
             InstallPatches("PoisonTickDamagePatch", () => PoisonTickDamagePatch.Install(harmony));
-            InstallPatches("ContaminatedCorePatch", () => ContaminatedCorePatch.Install(harmony));
+            InstallPatches("ContaminatedCorePatch", () => { ContaminatedCorePatch.Install(harmony); harmony.PatchAll(typeof(ContaminatedCorePatch)); });
             InstallPatches("HolyFootstepsPatch", () => harmony.PatchAll(typeof(HolyFootstepsPatch)));
             InstallPatches("ProofOfFellowshipPatch", () => { ProofOfFellowshipPatch.Install(harmony); harmony.PatchAll(typeof(ProofOfFellowshipPatch)); });
             InstallPatches("GoldenManeRapierPatch", () => harmony.PatchAll(typeof(GoldenManeRapierPatch)));

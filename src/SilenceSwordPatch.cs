@@ -28,8 +28,8 @@ namespace StrongerItems
 
         private static Character _player;
         /// <summary>
-        /// Guards the onGiveDamage subscription so it is registered once per process, even if the
-        /// player Awake runs again.
+        /// Guards the onGiveDamage keep-alive so it is registered once per process, even if the
+        /// player Awake runs again; it keeps the handler on the latest player (_player).
         /// </summary>
         private static bool _hooked;
         private static bool _active;
@@ -114,7 +114,7 @@ namespace StrongerItems
                 {
                     Ticker.Register(_ =>
                     {
-                        SubscriptionKeeper.KeepAlivePriority(__instance, "onGiveDamage", typeof(GiveDamageDelegate),
+                        SubscriptionKeeper.KeepAlivePriority(_player, "onGiveDamage", typeof(GiveDamageDelegate),
                             (RefFunc<ITarget, Damage, bool>)OnGiveDamage, 0, "silence sword");
                     });
                     _hooked = true;

@@ -131,7 +131,7 @@ namespace Characters
 
     public partial class CharacterStatus : MonoBehaviour
     {
-        public enum Kind { Burn, Freeze, Poison, Wound }
+        public enum Kind { Stun, Burn, Freeze, Poison, Wound }
 
         public delegate void OnTimeDelegate(Character attacker, Character target);
 
@@ -175,8 +175,8 @@ namespace Characters
         {
             bool refresh = _applying[(int)Kind.Freeze];
             _applying[(int)Kind.Freeze] = true;
-            if (refresh) onRefreshFreeze?.Invoke(attacker, _character);
-            else onApplyFreeze?.Invoke(attacker, _character);
+            if (refresh) Giver(attacker).onRefreshFreeze?.Invoke(attacker, _character);
+            else Giver(attacker).onApplyFreeze?.Invoke(attacker, _character);
         }
 
         public void ApplyPoison(Character attacker)
@@ -186,8 +186,8 @@ namespace Characters
             if (poison == null) poison = new Characters.Abilities.Statuses.Poison(_character);
             poison.attacker = attacker;
             poison.Refresh();
-            if (refresh) onRefreshPoison?.Invoke(attacker, _character);
-            else onApplyPoison?.Invoke(attacker, _character);
+            if (refresh) Giver(attacker).onRefreshPoison?.Invoke(attacker, _character);
+            else Giver(attacker).onApplyPoison?.Invoke(attacker, _character);
         }
 
         public void ApplyWound(Character attacker)
@@ -202,7 +202,9 @@ namespace Characters
         public void ApplyBleed(Character attacker)
         {
             _applying[(int)Kind.Wound] = false;
-            onApplyBleed?.Invoke(attacker, _character);
+            Giver(attacker).onApplyBleed?.Invoke(attacker, _character);
         }
+
+        private CharacterStatus Giver(Character attacker) => attacker != null && attacker.status != null ? attacker.status : this;
     }
 }
