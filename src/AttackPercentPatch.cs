@@ -129,9 +129,10 @@ namespace StrongerItems
             try
             {
                 // Only player Characters pass, so _player is always the most recently awoken
-                // player.
+                // player; its totals start over, so the next Tick applies them to it.
                 if (__instance == null || __instance.type != Character.Type.Player) return;
                 _player = __instance;
+                _appliedPhysical = _appliedMagic = -1;
                 StrongerItems.Ticker.Register(delegate { Tick(); });
                 Probe.Append("attack percent: 已启动（审判之日 +50% 物/魔攻；友谊的证明 每层 +10%）");
             }

@@ -67,7 +67,7 @@ namespace StrongerItems
             // wakes.
             try { harmony.PatchAll(typeof(ValueGaugeAwakePatch)); }
             catch (Exception e) { Probe.Append("clown skull: 能量条补丁挂载失败 ✗ " + e.GetType().Name); }
-            Probe.Append("clown skull: 已注册（皮埃罗 20%/皇牌小丑 60% 随机负面；皇牌小丑每次负面 +5 能量，满 100 演出）");
+            Probe.Append("clown skull: 已注册（皮埃罗 20%/皇牌小丑 60% 随机负面；皇牌小丑每次负面 +7 能量，满 100 演出）");
         }
 
         private static void Tick(float deltaTime)

@@ -407,7 +407,7 @@ namespace StrongerItems
                 }
                 // Stacks are written to PlayerPrefs only when the map instance changes, so
                 // increments earned on the current map are saved on the next map change.
-                if (_cursedMapId != Level.Map.Instance.GetInstanceID()) { _cursedMapId = Level.Map.Instance.GetInstanceID(); SaveStack("AncientCurse", _ancStack); SaveStack("BigEater", _gluttonStack); SaveStack("Bloodyfest", _bloodStack); }
+                if (Level.Map.Instance != null && _cursedMapId != Level.Map.Instance.GetInstanceID()) { _cursedMapId = Level.Map.Instance.GetInstanceID(); SaveStack("AncientCurse", _ancStack); SaveStack("BigEater", _gluttonStack); SaveStack("Bloodyfest", _bloodStack); }
                 // All helpers run every frame; each checks its own upgrade with Has and detaches
                 // its bundle when the upgrade is gone. Paranoia is the only one gated here.
                 ApplyAncient(pl); ApplyGlutton(pl); ApplyAgingStats(pl); ApplyBlood(pl); ApplyBone(pl); ApplyMaster(pl); ApplySkull(pl); ApplyReady(pl); ApplyWax(pl); EnsureMapHook(pl); TickTimeLimited(pl); ApplyTimeDash(pl); if (Has(pl, "Paranoia")) TickParanoia(pl); TickLastPresent(pl); TickPoison(pl); TickBadges();

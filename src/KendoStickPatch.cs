@@ -146,10 +146,9 @@ namespace StrongerItems
         {
             try
             {
-                // Only player characters count, and only the first one seen is stored and has Tick
-                // registered.
+                // Only player characters count; the latest one is stored (Ticker ignores a repeated
+                // Register of Tick).
                 if (__instance == null || __instance.type != Character.Type.Player) return;
-                if (_player == null)
                 { _player = __instance; Ticker.Register(Tick); Probe.Append("kendo stick: 已启动（持有竹刀 => 勇气/决斗刻印各 +1（走游戏自己的 bonusKeyword ✓），分解自动失效 ✓）"); }
             }
             catch (Exception e) { if (Plugin.Log != null) Plugin.Log.LogError("[STRONGERITEMS] kendo stick watch failed: " + e); }

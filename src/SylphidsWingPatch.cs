@@ -304,6 +304,8 @@ private static void WatchPlayer(Character __instance)
         if (__instance == null || __instance.type != Character.Type.Player)
             return;
         _player = __instance;
+        // A new player starts without the bonus, so the next Tick applies it to this one.
+        _applied = false;
         Ticker.Register(delegate (float _) { Tick(); });
         Probe.Append("sylphid wing: 已启动（空中 +100% 物/魔攻；风刃可暴击）");
     }

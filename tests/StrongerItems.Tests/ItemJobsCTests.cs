@@ -78,8 +78,8 @@ namespace StrongerItems.Tests
             p.ability.Add(passive);
             p.ability.Add(harvest);
             Started.Pump(0.3f);
-            Assert.Equal(4.0, p.stat.GetFinal(Stat.Kind.SkillAttackSpeed), 3);
-            Assert.Equal(1.1, p.stat.GetFinal(Stat.Kind.MagicAttackDamage), 3);
+            Assert.Equal(3.0, p.stat.Get(Stat.Category.PercentPoint, Stat.Kind.SkillAttackSpeed), 3);
+            Assert.Equal(0.1, p.stat.Get(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage), 3);
 
             var e = Enemy(1000);
             e.collider = e.gameObject.AddComponent<BoxCollider2D>();
@@ -146,9 +146,9 @@ namespace StrongerItems.Tests
             var d = new Damage(new Attacker(p), 10, Vector2.zero, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Quintessence);
             e.health.TakeDamage(ref d, out _);
             Started.Pump(0.3f);
-            Assert.Equal(1.02, p.stat.GetFinal(Stat.Kind.PhysicalAttackDamage), 3);
+            Assert.Equal(1.02, p.stat.Get(Stat.Category.Percent, Stat.Kind.PhysicalAttackDamage), 3);
             Started.Pump(10.3f);
-            Assert.Equal(1.0, p.stat.GetFinal(Stat.Kind.PhysicalAttackDamage), 3);
+            Assert.Equal(1.0, p.stat.Get(Stat.Category.Percent, Stat.Kind.PhysicalAttackDamage), 3);
         }
 
         [Fact]
@@ -187,7 +187,9 @@ namespace StrongerItems.Tests
             q.Use();
             Started.Pump(0.3f);
             Assert.Equal(60f, q._cooldown._cooldownTime);
-            Assert.Equal(3.0, p.stat.GetFinal(Stat.Kind.MagicAttackDamage), 3); // magic was the higher side
+            Assert.Equal(3.0, p.stat.Get(Stat.Category.Percent, Stat.Kind.MagicAttackDamage), 3); // magic was the higher side
+            Started.Pump(10.2f);
+            Assert.Equal(2.0, p.stat.Get(Stat.Category.Percent, Stat.Kind.MagicAttackDamage), 3);
         }
 
         [Fact]
@@ -196,9 +198,9 @@ namespace StrongerItems.Tests
             var p = Game.NewPlayer();
             Essence(p, "Troll").Use();
             Started.Pump(0.3f);
-            Assert.Equal(1.3, p.stat.GetFinal(Stat.Kind.CriticalDamage), 3);
+            Assert.Equal(0.3, p.stat.Get(Stat.Category.PercentPoint, Stat.Kind.CriticalDamage), 3);
             Started.Pump(5.2f);
-            Assert.Equal(1.0, p.stat.GetFinal(Stat.Kind.CriticalDamage), 3);
+            Assert.Equal(0.0, p.stat.Get(Stat.Category.PercentPoint, Stat.Kind.CriticalDamage), 3);
         }
 
         [Fact]
@@ -208,7 +210,7 @@ namespace StrongerItems.Tests
             Started.Pump(5.6f); // past any earlier Troll window
             Essence(p, "Fire").Use();
             Started.Pump(0.3f);
-            Assert.Equal(1.0, p.stat.GetFinal(Stat.Kind.CriticalDamage), 3);
+            Assert.Equal(0.0, p.stat.Get(Stat.Category.PercentPoint, Stat.Kind.CriticalDamage), 3);
         }
 
         [Fact]
@@ -238,8 +240,8 @@ namespace StrongerItems.Tests
             Essence(p, "Hareubang");
             p.ability.Add(new StatBonus { _stat = new Stat.Values(new Stat.Value(Stat.Category.Percent, Stat.Kind.CooldownSpeed, 3.0)) });
             Started.Pump(0.3f);
-            Assert.Equal(1.7, p.stat.GetFinal(Stat.Kind.PhysicalAttackDamage), 3);
-            Assert.Equal(1.7, p.stat.GetFinal(Stat.Kind.MagicAttackDamage), 3);
+            Assert.Equal(0.7, p.stat.Get(Stat.Category.PercentPoint, Stat.Kind.PhysicalAttackDamage), 3);
+            Assert.Equal(0.7, p.stat.Get(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage), 3);
         }
 
         [Fact]

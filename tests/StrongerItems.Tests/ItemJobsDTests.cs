@@ -21,7 +21,7 @@ namespace StrongerItems.Tests
         [Fact]
         public void TreasureChestAutoOpenPatch()
         {
-            var player = Game.NewPlayer();
+            var player = NewRun();
             var chest = new GameObject("Chest").AddComponent<Level.TreasureChest>();
             Started.Pump(0.5f);
             Assert.False(chest.opened);
@@ -34,7 +34,7 @@ namespace StrongerItems.Tests
         [Fact]
         public void VeiledMaskPatch()
         {
-            var pl = Game.NewPlayer();
+            var pl = NewRun();
             var mask = Game.GiveItem(pl, "VeiledMask");
             mask._stat = new Stat.Values(new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.CriticalChance, -0.2));
             Started.Pump(0.3f);
@@ -51,7 +51,7 @@ namespace StrongerItems.Tests
         [Fact]
         public void AbsoluteZeroPatch()
         {
-            var pl = Game.NewPlayer();
+            var pl = NewRun();
             pl.playerComponents.inventory.synergy = new Synergy();
             pl.playerComponents.inventory.synergy.inscriptions[Inscription.Key.AbsoluteZero].baseCount = 3;
             Started.Pump(0.3f);
@@ -82,7 +82,7 @@ namespace StrongerItems.Tests
         [Fact]
         public void ChosenThiefTwinSwordsPatch()
         {
-            var pl = Game.NewPlayer();
+            var pl = NewRun();
             Game.GiveItem(pl, "TheChosenThiefsTwinSwords");
             var owner = new GameObject("Owner").AddComponent<AbilityComponent<AbilityBuff>>();
             owner._ability = new AbilityBuff();
@@ -103,7 +103,7 @@ namespace StrongerItems.Tests
         [Fact]
         public void ChosenWarriorsArmorPatch()
         {
-            var pl = Game.NewPlayer();
+            var pl = NewRun();
             Game.GiveItem(pl, "TheChosenWarriorsArmor");
             var boss = Game.NewCharacter("Boss", Character.Type.Boss);
             try
@@ -123,7 +123,7 @@ namespace StrongerItems.Tests
         [Fact]
         public void ChosenHerosCircletPatch()
         {
-            var pl = Game.NewPlayer();
+            var pl = NewRun();
             var circlet = new ChosenHerosCirclet { _triggerHealthPercent = 0.1f, _recoverMaxPercent = 0.2f };
             pl.ability.Add(circlet);
             Started.Pump(0.3f);
@@ -134,7 +134,7 @@ namespace StrongerItems.Tests
         [Fact]
         public void SymbolOfToughnessPatch()
         {
-            var pl = Game.NewPlayer();
+            var pl = NewRun();
             pl.health.shield.amount = 3;
             var inst = new SymbolOfToughness.Instance(pl, new SymbolOfToughness { _damageMultiplierPerShield = 0.135f });
             var d = Hit(pl, Damage.MotionType.Item);
@@ -147,7 +147,7 @@ namespace StrongerItems.Tests
         [Fact]
         public void SurvivalKnifePatch()
         {
-            var pl = Game.NewPlayer();
+            var pl = NewRun();
             var far = new GameObject("Far") { transform = { position = new Vector3(10000, 10000, 0) } };
             Assert.True(far.AddComponent<EnemyWithinRangeConstraint>().Pass());
             var skill = new GameObject("Skill").AddComponent<Action>();
@@ -164,7 +164,7 @@ namespace StrongerItems.Tests
         [Fact]
         public void MummyGunPatch()
         {
-            var pl = Game.NewPlayer();
+            var pl = NewRun();
             var a = new MummyPassive.GunMap { key = "Gun_A", ammo = 30 };
             var b = new MummyPassive.GunMap { key = "Gun_B", ammo = 20 };
             var gauge = new GameObject("Ammo").AddComponent<ValueGauge>();
@@ -190,16 +190,15 @@ namespace StrongerItems.Tests
         [Fact]
         public void OliveTreeCudgelPatch()
         {
-            var pl = Game.NewPlayer();
+            var pl = NewRun();
             var cudgel = Game.GiveItem(pl, "OliveTreeCudgel");
             cudgel.keyword1 = Inscription.Key.Brave;
             cudgel.keyword2 = Inscription.Key.Duel;
-            var magic = new Stat.Values(new Stat.Value(Stat.Category.Percent, Stat.Kind.MagicAttackDamage, 1.5));
-            pl.stat.AttachValues(magic);
+            pl.stat.AttachValues(new Stat.Values(new Stat.Value(Stat.Category.Percent, Stat.Kind.MagicAttackDamage, 2.0)));
             Started.Pump(0.6f);
             Assert.Equal(Inscription.Key.Wisdom, cudgel.keyword1);
             Assert.Equal(Inscription.Key.Duel, cudgel.keyword2);
-            pl.stat.DetachValues(magic);
+            pl.stat.AttachValues(new Stat.Values(new Stat.Value(Stat.Category.Percent, Stat.Kind.PhysicalAttackDamage, 4.0)));
             Started.Pump(0.6f);
             Assert.Equal(Inscription.Key.Brave, cudgel.keyword1);
         }
@@ -207,7 +206,7 @@ namespace StrongerItems.Tests
         [Fact]
         public void SkeletonSwordPatch()
         {
-            var pl = Game.NewPlayer();
+            var pl = NewRun();
             var sword = new Skeleton_SwordPassive { _chance = 10, _chanceWithBonus = 50 };
             pl.ability.Add(sword);
             NewWeapon(pl, "Skeleton_Sword", Characters.Rarity.Legendary);
@@ -225,7 +224,7 @@ namespace StrongerItems.Tests
         [Fact]
         public void WizardManaPatch()
         {
-            var pl = Game.NewPlayer();
+            var pl = NewRun();
             var gauge = NewWeapon(pl, "Wizard_3", Characters.Rarity.Legendary);
             gauge.maxValue = 150;
             Started.Pump(0.3f);
@@ -243,7 +242,7 @@ namespace StrongerItems.Tests
         [Fact]
         public void GamblerPatch()
         {
-            var pl = Game.NewPlayer();
+            var pl = NewRun();
             var chips = new GameObject("Chips").AddComponent<ValueGauge>();
             chips.Set(4);
             var perStack = new Stat.Values(new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.SkillAttackSpeed, 0.1));
@@ -255,6 +254,14 @@ namespace StrongerItems.Tests
             Assert.Equal(3.0, pl.stat.GetFinal(Stat.Kind.SkillAttackSpeed), 6);
             Assert.Equal(0.1f, passive._additionalDamagePercentPerStack);
             Assert.Equal(0, perStack.values[0].value);
+        }
+
+        // A new run, as the game starts one: ResetGame clears every job's run state (say a buff window left open by another test).
+        private static Character NewRun()
+        {
+            Started.Ensure();
+            Services.Service.Instance.levelManager.ResetGame();
+            return Game.NewPlayer();
         }
 
         private static Damage Hit(Character pl, Damage.MotionType motion) =>

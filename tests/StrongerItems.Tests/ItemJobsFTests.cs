@@ -61,6 +61,16 @@ namespace StrongerItems.Tests
             new Poison(e) { baseDamage = 10 }.GiveDamage(p);
             Assert.Equal(980, e.health.currentHealth, 3);
             Assert.True(Started.Logged("chimeras fang: 毒跳 ×2（1 把）-> Enemy"));
+            p.playerComponents.inventory.item.items.Clear(); // its 0.2 s window would boost later tests' hits
+        }
+
+        [Fact]
+        public void PoisonTickDamagePatch_NoFangNoBoost()
+        {
+            var p = Game.NewPlayer();
+            var e = Enemy(1000);
+            new Poison(e) { baseDamage = 10 }.GiveDamage(p);
+            Assert.Equal(990, e.health.currentHealth, 3);
         }
 
         [Fact]
@@ -82,6 +92,7 @@ namespace StrongerItems.Tests
             e.status._applying[(int)CharacterStatus.Kind.Poison] = false; // the game ends the poison
             Started.Pump(0.1f);
             Assert.True(e.status.poisoned);
+            p.playerComponents.inventory.item.items.Clear(); // later tests' poisons are not renewed
         }
 
         [Fact]
@@ -96,6 +107,16 @@ namespace StrongerItems.Tests
             Assert.Equal(Key.Heirloom, item.keyword1);
             Assert.Equal(Key.Wisdom, item.keyword2);
             Assert.True(Started.Logged("holy footsteps: 圣物刻印(14) -> 智慧刻印(28)（道具 'HolyFootsteps'"));
+        }
+
+        [Fact]
+        public void HolyFootstepsPatch_OtherItemKeepsRelic()
+        {
+            var p = Game.NewPlayer();
+            var item = new GameObject("HolyGrail").AddComponent<Item>();
+            item.keyword1 = Key.Relic;
+            item.SetOwner(p);
+            Assert.Equal(Key.Relic, item.keyword1);
         }
 
         [Fact]
@@ -144,7 +165,7 @@ namespace StrongerItems.Tests
             var p = Game.NewPlayer();
             Game.GiveItem(p, "Doomsday");
             Game.GiveItem(p, "ProofOfFellowship");
-            p.ability.Add(new StackableStatBonus { _maxStack = 3 });
+            p.ability.Add(new StackableStatBonus { _maxStack = 3, stack = 3 });
             Started.Pump(0.3f);
             Assert.Equal(0.8, p.stat.Get(Stat.Category.PercentPoint, Stat.Kind.PhysicalAttackDamage), 3);
             Assert.Equal(0.8, p.stat.Get(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage), 3);

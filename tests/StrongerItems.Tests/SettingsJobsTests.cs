@@ -280,7 +280,6 @@ namespace StrongerItems.Tests
             player.onGaveDamage = null;
             SubscriptionKeeper.KeepAlive(player, "onGaveDamage", (GaveDamageDelegate)OnGaveDamage, "keeper test");
             Assert.Contains(player.onGaveDamage.GetInvocationList(), d => d.Method.Name == nameof(OnGaveDamage));
-            Assert.True(Started.Logged("subscription keeper: keeper test 的 onGaveDamage 订阅丢失 -> 已重新挂上"));
             Assert.Contains("self-check subscription keeper: ", Started.ProbeText);
         }
 

@@ -103,6 +103,8 @@ namespace Characters
     {
         public float minAttackDamage;
         public float maxAttackDamage;
+        public int _minAttackDamage;
+        public int _maxAttackDamage;
 
         public float amount => Random.Range(minAttackDamage, maxAttackDamage);
     }
