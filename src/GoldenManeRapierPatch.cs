@@ -36,19 +36,8 @@ namespace StrongerItems
                 if (Time.time < _next) return;
                 _next = Time.time + 0.25f;
                 Character pl = ItemCopies.CurrentPlayer();
-                bool held = pl != null && pl.stat != null && ItemCopies.Count(pl, ItemName) > 0;
-                if (_values != null && (!held || _owner != pl))
-                {
-                    if (_owner != null && _owner.stat != null) { _owner.stat.DetachValues(_values); _owner.stat.Update(); }
-                    _values = null;
-                    Probe.Append("golden mane rapier: 攻击速度 +20% 已移除");
-                }
-                if (!held || _values != null) return;
-                _values = new Stat.Values(new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.AttackSpeed, AttackSpeedBonus));
-                _owner = pl;
-                pl.stat.AttachValues(_values);
-                pl.stat.Update();
-                Probe.Append("golden mane rapier: 攻击速度 +" + (AttackSpeedBonus * 100).ToString("0") + "% 已挂到 '" + pl.name + "'");
+                ItemCopies.KeepBonus(ref _values, ref _owner, pl, pl != null && pl.stat != null && ItemCopies.Count(pl, ItemName) > 0,
+                    new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.AttackSpeed, AttackSpeedBonus), "golden mane rapier: 攻击速度 +" + (AttackSpeedBonus * 100).ToString("0") + "% ");
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] golden mane rapier tick failed: " + e); }
         }

@@ -56,5 +56,27 @@ namespace StrongerItems
         {
             return Math.Max(1, Count(player, itemName));
         }
+
+        /// <summary>
+        /// Keeps one stat bonus on <paramref name="pl"/> while <paramref name="on"/>: attaches it once,
+        /// takes it off the old owner when the player changes or the condition ends. Returns true when
+        /// it was just attached. A non-null <paramref name="label"/> writes the attach/remove probe lines.
+        /// </summary>
+        internal static bool KeepBonus(ref Stat.Values values, ref Character owner, Character pl, bool on, Stat.Value value, string label = null)
+        {
+            if (values != null && (!on || owner != pl))
+            {
+                if (owner != null && owner.stat != null) { owner.stat.DetachValues(values); owner.stat.Update(); }
+                values = null;
+                if (label != null) Probe.Append(label + "已移除");
+            }
+            if (!on || values != null) return false;
+            values = new Stat.Values(value);
+            owner = pl;
+            pl.stat.AttachValues(values);
+            pl.stat.Update();
+            if (label != null) Probe.Append(label + "已挂到 '" + pl.name + "'");
+            return true;
+        }
     }
 }

@@ -46,17 +46,8 @@ namespace StrongerItems
                 if (Time.time < _next) return;
                 _next = Time.time + 0.1f;
                 Character pl = ItemCopies.CurrentPlayer();
-                bool active = pl != null && pl.stat != null && EffectActive(pl);
-                if (_values != null && (!active || _owner != pl))
-                {
-                    if (_owner != null && _owner.stat != null) { _owner.stat.DetachValues(_values); _owner.stat.Update(); }
-                    _values = null;
-                }
-                if (!active || _values != null) return;
-                _values = new Stat.Values(new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage, MagicBonus));
-                _owner = pl;
-                pl.stat.AttachValues(_values);
-                pl.stat.Update();
+                if (!ItemCopies.KeepBonus(ref _values, ref _owner, pl, pl != null && pl.stat != null && EffectActive(pl),
+                    new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage, MagicBonus))) return;
                 _activations++;
                 Probe.Append("mages mana bracelet: 效果生效 ⇒ 魔法攻击力 +" + (MagicBonus * 100).ToString("0") + "%（第 " + _activations + " 次）");
             }

@@ -36,20 +36,8 @@ namespace StrongerItems
                 if (Time.time < _next) return;
                 _next = Time.time + 0.25f;
                 Character pl = ItemCopies.CurrentPlayer();
-                bool held = pl != null && pl.stat != null && ItemCopies.Count(pl, ItemName) > 0;
-                // 换了玩家或不再持有：先摘掉旧的
-                if (_values != null && (!held || _owner != pl))
-                {
-                    if (_owner != null && _owner.stat != null) { _owner.stat.DetachValues(_values); _owner.stat.Update(); }
-                    _values = null;
-                    Probe.Append("magical pocket watch: 魔法攻击力 +40% 已移除");
-                }
-                if (!held || _values != null) return;
-                _values = new Stat.Values(new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage, MagicBonus));
-                _owner = pl;
-                pl.stat.AttachValues(_values);
-                pl.stat.Update();
-                Probe.Append("magical pocket watch: 魔法攻击力 +" + (MagicBonus * 100).ToString("0") + "%（加算）已挂到 '" + pl.name + "'");
+                ItemCopies.KeepBonus(ref _values, ref _owner, pl, pl != null && pl.stat != null && ItemCopies.Count(pl, ItemName) > 0,
+                    new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage, MagicBonus), "magical pocket watch: 魔法攻击力 +" + (MagicBonus * 100).ToString("0") + "%（加算）");
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] magical pocket watch tick failed: " + e); }
         }
