@@ -58,7 +58,7 @@ namespace StrongerItems
                 _gauge = _weapon != null ? _weapon.gauge as ValueGauge : null;
                 _rage = _weapon != null && IsRage(pl, _weapon);
                 if (_weapon == null) return;
-                WriteNote(_weapon, Note);
+                ItemTextPatch.AppendWeaponNoteOnce(NoteKeys, _weapon, Note);
                 if (_rage && _rageSkill != null && _rageSkill.cooldown != null && _rageSkill.cooldown.time != null)
                     _rageSkill.cooldown.time.remainTime = 0f;
             }
@@ -123,13 +123,6 @@ namespace StrongerItems
                 amount *= (float)(cd > 0 ? cd : 1.0) * (_challengerFrame == Time.frameCount ? 2f : 1f);
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] champion gauge failed: " + e); }
-        }
-
-        private static void WriteNote(Weapon w, string note)
-        {
-            if (GameResources.LocalizationStringResource.instance == null) return;
-            string key = "weapon/" + w.name.Replace("(Clone)", "").Trim() + "/desc";
-            if (NoteKeys.Add(key)) ItemTextPatch.AppendNoteByKey(key, note);
         }
 
         internal static void SelfCheck()

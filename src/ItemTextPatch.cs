@@ -225,6 +225,14 @@ namespace StrongerItems
             catch (Exception e) { Probe.Append("item text: runtime note failed: " + e.Message); }
         }
 
+        // Appends a skull's note to its weapon/<name>/desc row, once per key in the caller's set.
+        internal static void AppendWeaponNoteOnce(HashSet<string> done, Characters.Gear.Weapons.Weapon weapon, string note)
+        {
+            if (GameResources.LocalizationStringResource.instance == null) return;
+            string key = "weapon/" + weapon.name.Replace("(Clone)", "").Trim() + "/desc";
+            if (done.Add(key)) AppendNoteByKey(key, note);
+        }
+
         /// <summary>
         /// Shortens text for log lines: null or empty becomes "&lt;empty&gt;", line breaks become
         /// spaces, and text over 42 characters is cut, so a 50-character description logs as its

@@ -71,7 +71,7 @@ namespace StrongerItems
                 bool rider = w != null && (w.name ?? "").IndexOf(SkullName, StringComparison.OrdinalIgnoreCase) >= 0;
                 _tier = !rider ? -1 : w.rarity == Rarity.Legendary ? 1 : w.rarity == Rarity.Epic ? 0 : -1;
                 _gauge = _tier >= 0 ? w.gauge as ValueGauge : null;
-                if (_tier >= 0) WriteNote(w, Notes[_tier]);
+                if (_tier >= 0) ItemTextPatch.AppendWeaponNoteOnce(NoteKeys, w, Notes[_tier]);
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] rider tick failed: " + e); }
         }
@@ -98,13 +98,6 @@ namespace StrongerItems
                 if (phys > 0) amount *= (float)phys;
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] rider energy failed: " + e); }
-        }
-
-        private static void WriteNote(Weapon w, string note)
-        {
-            if (GameResources.LocalizationStringResource.instance == null) return;
-            string key = "weapon/" + w.name.Replace("(Clone)", "").Trim() + "/desc";
-            if (NoteKeys.Add(key)) ItemTextPatch.AppendNoteByKey(key, note);
         }
 
         internal static void SelfCheck()

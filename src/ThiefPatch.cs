@@ -66,7 +66,7 @@ namespace StrongerItems
                 Weapon w = pl != null && pl.playerComponents != null ? pl.playerComponents.inventory.weapon.current : null;
                 _tier = w != null && (w.name ?? "").IndexOf(SkullName, StringComparison.OrdinalIgnoreCase) >= 0 ? Tier(w.rarity) : -1;
                 if (_tier < 0) { SetBonus(0); return; }
-                WriteNote(w, Notes[_tier]);
+                ItemTextPatch.AppendWeaponNoteOnce(NoteKeys, w, Notes[_tier]);
                 SetBonus(_tier > 0 ? GameData.Currency.gold.balance / GoldPerPercent[_tier] : 0);
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] thief tick failed: " + e); }
@@ -138,13 +138,6 @@ namespace StrongerItems
                 return !away;
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] thief move failed: " + e); return true; }
-        }
-
-        private static void WriteNote(Weapon w, string note)
-        {
-            if (GameResources.LocalizationStringResource.instance == null) return;
-            string key = "weapon/" + w.name.Replace("(Clone)", "").Trim() + "/desc";
-            if (NoteKeys.Add(key)) ItemTextPatch.AppendNoteByKey(key, note);
         }
 
         internal static void SelfCheck()

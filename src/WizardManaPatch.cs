@@ -70,7 +70,7 @@ namespace StrongerItems
                 _tier = w != null && (w.name ?? "").IndexOf(SkullName, StringComparison.OrdinalIgnoreCase) >= 0 ? Tier(w.rarity) : -1;
                 _gauge = _tier >= 0 ? w.gauge as ValueGauge : null;
                 if (_tier < 0) { ClearBuff(); return; }
-                WriteNote(w, Notes[_tier]);
+                ItemTextPatch.AppendWeaponNoteOnce(NoteKeys, w, Notes[_tier]);
                 // 只往上抬，同一把武器抬一次后不再改
                 if (_gauge != null && _gauge.maxValue < MaxMana[_tier]) _gauge.maxValue = MaxMana[_tier];
                 if (_stacks > 0 && (Time.time > _until || AmpPerStack[_tier] <= 0)) ClearBuff();
@@ -128,13 +128,6 @@ namespace StrongerItems
             if (_values == null) return;
             try { if (_player != null && _player.stat != null) { _player.stat.DetachValues(_values); _player.stat.Update(); } } catch { }
             _values = null;
-        }
-
-        private static void WriteNote(Weapon w, string note)
-        {
-            if (GameResources.LocalizationStringResource.instance == null) return;
-            string key = "weapon/" + w.name.Replace("(Clone)", "").Trim() + "/desc";
-            if (NoteKeys.Add(key)) ItemTextPatch.AppendNoteByKey(key, note);
         }
 
         internal static void SelfCheck()
