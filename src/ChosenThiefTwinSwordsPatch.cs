@@ -342,7 +342,6 @@ namespace StrongerItems
                         }
                     }
                 }
-                _fieldsDone = true;
                 if (_logFields < 3)
                 {
                     _logFields++;

@@ -19,7 +19,7 @@ namespace StrongerItems
     ///         回旋斩技能（key 或动作名含 Spin）不再位移、释放时可以移动，攻击判定 ×2（真·武士 ×3）。
     ///   真·武士：标记上限 = 原上限 × 物理攻击力（最多 99）；超出 9 层的每层使伤害倍率
     ///         一闪 +0.1、ModifyDamageByMarkCount +0.05（把 _damagePercents 按层数补长）；
-    ///         一闪标记被消耗（ClearStack）时每层回复 5 能量，超过 9 层时重置该技能冷却。
+    ///         一闪标记被消耗（ClearStack）时每层回复 5 能量，达到 9 层及以上时重置该技能冷却。
     /// 「满月一闪不再回复能量」：替身里没有能认出满月一闪回能的成员，未实现。
     /// </summary>
     internal static class SamuraiPatch
@@ -143,7 +143,7 @@ namespace StrongerItems
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] samurai mark failed: " + e); }
         }
 
-        // 真·武士一闪标记被消耗：每层 +5 能量；超过 9 层重置该技能冷却
+        // 真·武士一闪标记被消耗：每层 +5 能量；9 层及以上重置该技能冷却
         private static void BeforeClearStack(Mark __instance, MarkInfo __0)
         {
             try
@@ -152,8 +152,8 @@ namespace StrongerItems
                 float s = __instance.GetStack(__0);
                 if (s <= 0f) return;
                 if (_weapon.gauge is ValueGauge g) g.Add(EnergyPerMark * (float)Math.Floor(s));
-                if (s > BaseCap && act != null && act.cooldown != null && act.cooldown.time != null) act.cooldown.time.remainTime = 0f;
-                Probe.Append("samurai: 消耗 " + (int)s + " 层印记 ⇒ +" + (EnergyPerMark * (int)s) + " 能量" + (s > BaseCap ? "，冷却重置" : ""));
+                if (s >= BaseCap && act != null && act.cooldown != null && act.cooldown.time != null) act.cooldown.time.remainTime = 0f;
+                Probe.Append("samurai: 消耗 " + (int)s + " 层印记 ⇒ +" + (EnergyPerMark * (int)s) + " 能量" + (s >= BaseCap ? "，冷却重置" : ""));
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] samurai consume failed: " + e); }
         }

@@ -753,7 +753,7 @@ namespace StrongerItems
         {
             try
             {
-                if (_player == null)
+                if (_player == null || !BalanceSettings.Items)
                 {
                     return;
                 }

@@ -104,8 +104,8 @@ namespace StrongerItems
         {
             EnumArray<Inscription.Key, Inscription> r = inv.synergy.inscriptions;
             bool grade12 = r[Inscription.Key.Weapon] != null && r[Inscription.Key.Weapon].count >= 6;
-            bool grade9 = r[Inscription.Key.Support] != null && r[Inscription.Key.Support].count >= 6;
-            bool grade33 = r[Inscription.Key.Prefix] != null && r[Inscription.Key.Prefix].count >= 3;
+            bool grade9 = r[Inscription.Key.Magic] != null && r[Inscription.Key.Magic].count >= 6;
+            bool grade33 = r[Inscription.Key.Omen] != null && r[Inscription.Key.Omen].count >= 3;
             if (grade12 && HasItem(itemInv, SwordOfSun))
             {
                 return true;

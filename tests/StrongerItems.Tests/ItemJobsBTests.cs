@@ -129,10 +129,10 @@ namespace StrongerItems.Tests
             Assert.Equal(27f, SamuraiMark.maxStack);
             Assert.Equal(1.8f + 0.1f * 5, op._damagePercents[14], 4);
             var en = Game.NewEnemy();
-            for (int i = 0; i < 6; i++) en.mark.AddStack(SamuraiMark, 1f);
-            Assert.Equal(12f, en.mark.GetStack(SamuraiMark));
+            en.mark.AddStack(SamuraiMark, 4.5f);
+            Assert.Equal(9f, en.mark.GetStack(SamuraiMark));
             en.mark.ClearStack(SamuraiMark);
-            Assert.Equal(60f, g.currentValue);
+            Assert.Equal(45f, g.currentValue);
             Assert.Equal(0f, skill.cooldown.time.remainTime);
         }
 

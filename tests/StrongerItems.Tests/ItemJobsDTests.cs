@@ -83,13 +83,14 @@ namespace StrongerItems.Tests
         public void ChosenThiefTwinSwordsPatch()
         {
             var pl = NewRun();
-            Game.GiveItem(pl, "TheChosenThiefsTwinSwords");
+            var swords = Game.GiveItem(pl, "TheChosenThiefsTwinSwords");
             var owner = new GameObject("Owner").AddComponent<AbilityComponent<AbilityBuff>>();
             owner._ability = new AbilityBuff();
             var bomb = new GameObject("Bomb").AddComponent<AbilityComponent<HitBomb>>();
-            bomb._ability = new HitBomb();
+            bomb._ability = new HitBomb { _hitDamageMultiplier = 0.2f, _maxDamage = 500f };
             var daggers = new ChosenThiefDaggers { _ownerAbility = owner };
             daggers._targetAbility._components = new AbilityComponent[] { bomb };
+            swords.gameObject.AddComponent<ChosenThiefDaggersComponent>()._ability = daggers;
             pl.ability.Add(daggers);
             var enemy = Game.NewEnemy();
             var d = Hit(pl, Damage.MotionType.Basic);
@@ -98,6 +99,9 @@ namespace StrongerItems.Tests
             Assert.True(enemy.ability.Contains(bomb._ability));
             Assert.Equal(1.7, pl.stat.GetFinal(Stat.Kind.PhysicalAttackDamage), 6);
             Assert.Equal(1.7, pl.stat.GetFinal(Stat.Kind.MagicAttackDamage), 6);
+            // A hit before the first tick after pickup still leaves the HitBomb fields to the tick.
+            Assert.Equal(0.4f, bomb._ability._hitDamageMultiplier, 4);
+            Assert.Equal(1e9f, bomb._ability._maxDamage);
         }
 
         [Fact]

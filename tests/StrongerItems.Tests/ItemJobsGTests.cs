@@ -125,7 +125,7 @@ namespace StrongerItems.Tests
         }
 
         [Fact]
-        public void SunMoonTransformPatch_SixArmsWithSwordOfSunAddsSunAndMoon()
+        public void SunMoonTransformPatch_SixArmsWithSwordOfSunOrSixMagicWithRingOfMoonAddsSunAndMoon()
         {
             var p = Game.NewPlayer();
             var syn = p.playerComponents.inventory.synergy = new Synergy();
@@ -137,6 +137,10 @@ namespace StrongerItems.Tests
             syn.inscriptions[Key.Weapon].baseCount = 5;
             Started.Pump(0.6f);
             Assert.Equal(0, syn.inscriptions[Key.SunAndMoon].bonusCount);
+            syn.inscriptions[Key.Magic].baseCount = 6;
+            Game.GiveItem(p, "RingOfMoon");
+            Started.Pump(0.6f);
+            Assert.Equal(1, syn.inscriptions[Key.SunAndMoon].bonusCount);
         }
 
         [Fact]

@@ -257,6 +257,17 @@ namespace StrongerItems.Tests
             Started.Pump(1.1f);
             Assert.Equal(6f, bonus._duration);
             Assert.True(Started.Logged("tweak enforcement: 已启动"));
+            // With the items switch off at start, held items keep their own data.
+            string off = Path.Combine(Started.Root, "items-off.cfg");
+            File.WriteAllText(off, "[General]\nItemsEnhancements = false\n");
+            BalanceSettings.Initialize(new BepInEx.Configuration.ConfigFile(off, true));
+            try
+            {
+                bonus._duration = 2f;
+                Started.Pump(1.1f);
+                Assert.Equal(2f, bonus._duration);
+            }
+            finally { BalanceSettings.Initialize(new BepInEx.Configuration.ConfigFile(Started.ConfigPath, true)); }
         }
 
         [Fact]

@@ -190,7 +190,7 @@ namespace Characters.Gear.Synergy.Inscriptions
     {
         public enum Key
         {
-            NONE = 0, Weapon = 1, Magic = 2, Dagger = 3, Bleed = 4, Brave = 5, Support = 6, Duel = 7, Prefix = 8, Omen = 9,
+            NONE = 0, Weapon = 1, Magic = 2, Dagger = 3, Bleed = 4, Brave = 5, Duel = 7, Omen = 9,
             Execution = 10, Masterpiece = 11, Unlucky = 12, Unstable = 13, Relic = 14, Heirloom = 15, VoidOrb = 16, SunAndMoon = 17,
             Chase = 18, Treasure = 19, AbsoluteZero = 20, Wisdom = 28, Mystery = 36, ManaCycle = 37, Rapidity = 38, Poisoning = 39,
             Arson = 40, Fortress = 41,
