@@ -88,24 +88,13 @@ namespace StrongerItems
             return ins != null ? ins.count : 0;
         }
 
-        /// <summary>Loads the target item, drops it, keeps both inscriptions and hands the slot over with ChangeOnInventory. Each instance is tried once.</summary>
+        /// <summary>Swaps the item for its masterpiece the way MithrilArmorPatch.ReplaceInSlot does. Each instance is tried once.</summary>
         private static void Swap(Item it, Rule r, int have)
         {
-            var gear = GameResources.GearResource.instance;
-            if (gear == null || !Swapped.Add(it.GetInstanceID())) return;
-            if (!gear.TryGetItemReferenceByName(r.To, out var itemRef) || itemRef == null)
-            {
-                Probe.Append("masterpiece transform: 找不到 " + r.To + " 的 ItemReference - 没换");
-                return;
-            }
-            var req = itemRef.LoadAsync();
-            req.WaitForCompletion();
-            Item spawned = Singletons.Singleton<Services.Service>.Instance.levelManager.DropItem(req, Vector3.zero);
-            if (spawned == null) { Probe.Append("masterpiece transform: DropItem 返回空 - 没换 " + r.To); return; }
-            spawned.keyword1 = it.keyword1;
-            spawned.keyword2 = it.keyword2;
+            if (GameResources.GearResource.instance == null || !Swapped.Add(it.GetInstanceID())) return;
             string from = it.gameObject.name;
-            it.ChangeOnInventory(spawned);
+            Item spawned = MithrilArmorPatch.ReplaceInSlot(it, r.To, "masterpiece transform");
+            if (spawned == null) return;
             if (_logs++ < 20)
                 Probe.Append("masterpiece transform: " + r.Inscription + "刻印 " + have + "/" + r.Count + " ⇒ '" + from + "' 换成 '" + spawned.gameObject.name + "' ✓");
         }

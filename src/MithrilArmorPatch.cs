@@ -533,34 +533,8 @@ namespace StrongerItems
                     // retried for that item, and nothing in this file removes IDs from Swapped.
                     if (!Swapped.Add(instId)) return;
 
-                    if (!GameResources.GearResource.instance.TryGetItemReferenceByName(
-                            "MithrilArmor_2", out var itemRef)
-                        || itemRef == null)
-                    {
-                        Probe.Append("mithril: 找不到 MithrilArmor_2 的 ItemReference ✗" +
-                            "（无法真正换道具）");
-                        return;
-                    }
-
-                    var req = itemRef.LoadAsync();
-                    // The tick blocks until loading finishes, so DropItem receives a completed
-                    // request.
-                    req.WaitForCompletion();
-
-                    var spawned = Singletons.Singleton<Services.Service>.Instance
-                        .levelManager.DropItem(req, UnityEngine.Vector3.zero);
-                    if (spawned == null)
-                    {
-                        Probe.Append("mithril: DropItem 返回空 ✗");
-                        return;
-                    }
-
-                    // The upgraded armor keeps the same two inscription keywords the basic one
-                    // contributed.
-                    spawned.keyword1 = it.keyword1;
-                    spawned.keyword2 = it.keyword2;
-
-                    it.ChangeOnInventory(spawned);
+                    var spawned = ReplaceInSlot(it, "MithrilArmor_2", "mithril");
+                    if (spawned == null) return;
 
                     Probe.Append("mithril: 追踪刻印 5 层 ⇒ '" + nm + "' 真正换成绝对秘银护具 ✓" +
                         "（新道具 '" + spawned.gameObject.name +
@@ -573,6 +547,44 @@ namespace StrongerItems
                 if (Plugin.Log != null)
                     Plugin.Log.LogError("[STRONGERITEMS] mithril swap failed: " + e);
             }
+        }
+
+        /// <summary>
+        /// Loads <paramref name="to"/> synchronously, drops it at the world origin, copies the two
+        /// inscription keywords of <paramref name="it"/> and hands its slot over with
+        /// ChangeOnInventory. Null, with a probe line under <paramref name="tag"/>, when it cannot.
+        /// MasterpieceTransformPatch swaps the same way.
+        /// </summary>
+        internal static Characters.Gear.Items.Item ReplaceInSlot(Characters.Gear.Items.Item it, string to, string tag)
+        {
+            if (!GameResources.GearResource.instance.TryGetItemReferenceByName(
+                    to, out var itemRef)
+                || itemRef == null)
+            {
+                Probe.Append(tag + ": 找不到 " + to + " 的 ItemReference ✗" +
+                    "（无法真正换道具）");
+                return null;
+            }
+
+            var req = itemRef.LoadAsync();
+            // The tick blocks until loading finishes, so DropItem receives a completed
+            // request.
+            req.WaitForCompletion();
+
+            var spawned = Singletons.Singleton<Services.Service>.Instance
+                .levelManager.DropItem(req, UnityEngine.Vector3.zero);
+            if (spawned == null)
+            {
+                Probe.Append(tag + ": DropItem 返回空 ✗");
+                return null;
+            }
+
+            // The new item keeps the same two inscription keywords the old one contributed.
+            spawned.keyword1 = it.keyword1;
+            spawned.keyword2 = it.keyword2;
+
+            it.ChangeOnInventory(spawned);
+            return spawned;
         }
 
         /// <summary>
