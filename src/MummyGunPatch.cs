@@ -113,6 +113,21 @@ namespace StrongerItems
             _lastKey = null;
         }
 
+        /// <summary>
+        /// A different player instance ID is treated as a new run, and the ledger starts empty.
+        /// Because ResetRun zeroes _playerId, the next tick (or pickup) after it also counts as a
+        /// new run.
+        /// </summary>
+        private static bool StartRunIfNew(Character pl)
+        {
+            var id = pl.GetInstanceID();
+            if (id == _playerId) return false;
+            _playerId = id;
+            Ammo.Clear();
+            _lastKey = null;
+            return true;
+        }
+
         // ---------------- 字段解析 ----------------
 
         private static bool Resolve(MummyPassive ability)
@@ -345,12 +360,7 @@ namespace StrongerItems
                 }
 
                 // A pickup before the run's first tick starts the run's ledger, so that tick keeps it.
-                var owner = __instance.owner;
-                if (owner != null && owner.GetInstanceID() != _playerId)
-                {
-                    _playerId = owner.GetInstanceID();
-                    Ammo.Clear();
-                }
+                if (__instance.owner != null) StartRunIfNew(__instance.owner);
 
                 var map = FindByKey(__instance, key);
                 var gauge = Gauge(__instance);
@@ -724,17 +734,7 @@ namespace StrongerItems
                     return;
                 }
 
-                // A different player instance ID is treated as a new run, and the ledger starts
-                // empty. Because ResetRun zeroes _playerId, the next tick (or pickup) after it also
-                // counts as a new run.
-                var id = pl.GetInstanceID();
-                var newRun = id != _playerId;
-                if (newRun)
-                {
-                    _playerId = id;
-                    Ammo.Clear();
-                    _lastKey = null;
-                }
+                var newRun = StartRunIfNew(pl);
 
                 var gauge = Gauge(ability);
                 if (gauge == null)
