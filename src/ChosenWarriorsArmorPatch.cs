@@ -88,21 +88,8 @@ namespace StrongerItems
                 }
                 // 每点护盾 +1% 物理/魔法攻击力
                 double bonus = held ? pl.health.shield.amount * AttackPerShieldPoint : 0.0;
-                if (_values != null && (bonus <= 0.0 || _owner != pl))
-                {
-                    if (_owner != null && _owner.stat != null) { _owner.stat.DetachValues(_values); _owner.stat.Update(); }
-                    _values = null;
-                }
-                if (bonus <= 0.0) return;
-                if (_values == null)
-                {
-                    _values = new Stat.Values(new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.PhysicalAttackDamage, bonus), new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage, bonus));
-                    _owner = pl;
-                    pl.stat.AttachValues(_values);
-                }
-                else if (Math.Abs(_values.values[0].value - bonus) > 1e-6) { _values.values[0].value = bonus; _values.values[1].value = bonus; }
-                else return;
-                pl.stat.Update();
+                if (!ItemCopies.KeepBonus(ref _values, ref _owner, pl, bonus > 0.0, null,
+                    new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.PhysicalAttackDamage, bonus), new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage, bonus))) return;
                 Probe.Append("chosen warriors armor: 护盾 " + pl.health.shield.amount.ToString("0.#") + " ⇒ 物/魔攻 +" + (bonus * 100).ToString("0.#") + "%");
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] chosen warriors armor tick failed: " + e); }

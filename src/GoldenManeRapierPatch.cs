@@ -37,7 +37,7 @@ namespace StrongerItems
                 _next = Time.time + 0.25f;
                 Character pl = ItemCopies.CurrentPlayer();
                 ItemCopies.KeepBonus(ref _values, ref _owner, pl, pl != null && pl.stat != null && ItemCopies.Count(pl, ItemName) > 0,
-                    new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.AttackSpeed, AttackSpeedBonus), "golden mane rapier: 攻击速度 +" + (AttackSpeedBonus * 100).ToString("0") + "% ");
+                    "golden mane rapier: 攻击速度 +" + (AttackSpeedBonus * 100).ToString("0") + "% ", new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.AttackSpeed, AttackSpeedBonus));
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] golden mane rapier tick failed: " + e); }
         }

@@ -54,17 +54,8 @@ namespace StrongerItems
                 Character pl = ItemCopies.CurrentPlayer();
                 bool want = pl != null && pl.stat != null && pl.health != null && pl.health.shield != null
                     && pl.health.shield.amount > 0 && ItemCopies.Count(pl, ItemName) > 0;
-                if (_values != null && (!want || _owner != pl))
-                {
-                    if (_owner != null && _owner.stat != null) { _owner.stat.DetachValues(_values); _owner.stat.Update(); }
-                    _values = null;
-                }
-                if (!want || _values != null) return;
-                _values = new Stat.Values(new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.CriticalChance, CritWhileShielded));
-                _owner = pl;
-                pl.stat.AttachValues(_values);
-                pl.stat.Update();
-                Probe.Append("growing will: 持盾 " + pl.health.shield.amount.ToString("0.#") + " ⇒ 暴击率 +" + (CritWhileShielded * 100).ToString("0") + "%");
+                if (ItemCopies.KeepBonus(ref _values, ref _owner, pl, want, null, new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.CriticalChance, CritWhileShielded)))
+                    Probe.Append("growing will: 持盾 " + pl.health.shield.amount.ToString("0.#") + " ⇒ 暴击率 +" + (CritWhileShielded * 100).ToString("0") + "%");
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] growing will tick failed: " + e); }
         }

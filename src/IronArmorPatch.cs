@@ -81,21 +81,8 @@ namespace StrongerItems
                 Character pl = ItemCopies.CurrentPlayer();
                 bool held = pl != null && pl.stat != null && pl.health != null && pl.health.shield != null && ItemCopies.Count(pl, ItemName) > 0;
                 double amp = held ? Math.Min(AmpCap, Math.Floor(pl.health.shield.amount / ShieldPerStep) * AmpPerStep) : 0.0;
-                if (_values != null && (amp <= 0.0 || _owner != pl))
-                {
-                    if (_owner != null && _owner.stat != null) { _owner.stat.DetachValues(_values); _owner.stat.Update(); }
-                    _values = null;
-                }
-                if (amp <= 0.0) return;
-                if (_values == null)
-                {
-                    _values = new Stat.Values(new Stat.Value(Stat.Category.Percent, Stat.Kind.PhysicalAttackDamage, 1.0 + amp), new Stat.Value(Stat.Category.Percent, Stat.Kind.MagicAttackDamage, 1.0 + amp));
-                    _owner = pl;
-                    pl.stat.AttachValues(_values);
-                }
-                else if (Math.Abs(_values.values[0].value - (1.0 + amp)) > 1e-6) { _values.values[0].value = 1.0 + amp; _values.values[1].value = 1.0 + amp; }
-                else return;
-                pl.stat.Update();
+                if (!ItemCopies.KeepBonus(ref _values, ref _owner, pl, amp > 0.0, null,
+                    new Stat.Value(Stat.Category.Percent, Stat.Kind.PhysicalAttackDamage, 1.0 + amp), new Stat.Value(Stat.Category.Percent, Stat.Kind.MagicAttackDamage, 1.0 + amp))) return;
                 if (_logs++ < 40) Probe.Append("iron armor: 护盾 " + pl.health.shield.amount.ToString("0.#") + " ⇒ 物理/魔法攻击力增幅 +" + (amp * 100).ToString("0") + "%");
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] iron armor tick failed: " + e); }

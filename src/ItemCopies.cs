@@ -59,10 +59,11 @@ namespace StrongerItems
 
         /// <summary>
         /// Keeps one stat bonus on <paramref name="pl"/> while <paramref name="on"/>: attaches it once,
-        /// takes it off the old owner when the player changes or the condition ends. Returns true when
-        /// it was just attached. A non-null <paramref name="label"/> writes the attach/remove probe lines.
+        /// takes it off the old owner when the player changes or the condition ends, and writes a changed
+        /// amount in place. Returns true when it was just attached or changed. A non-null
+        /// <paramref name="label"/> writes the attach/remove probe lines.
         /// </summary>
-        internal static bool KeepBonus(ref Stat.Values values, ref Character owner, Character pl, bool on, Stat.Value value, string label = null)
+        internal static bool KeepBonus(ref Stat.Values values, ref Character owner, Character pl, bool on, string label, params Stat.Value[] value)
         {
             if (values != null && (!on || owner != pl))
             {
@@ -70,7 +71,15 @@ namespace StrongerItems
                 values = null;
                 if (label != null) Probe.Append(label + "已移除");
             }
-            if (!on || values != null) return false;
+            if (!on) return false;
+            if (values != null)
+            {
+                bool changed = false;
+                for (int i = 0; i < value.Length; i++)
+                    if (Math.Abs(values.values[i].value - value[i].value) > 1e-6) { values.values[i].value = value[i].value; changed = true; }
+                if (changed) pl.stat.Update();
+                return changed;
+            }
             values = new Stat.Values(value);
             owner = pl;
             pl.stat.AttachValues(values);

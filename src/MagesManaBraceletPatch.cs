@@ -46,7 +46,7 @@ namespace StrongerItems
                 if (Time.time < _next) return;
                 _next = Time.time + 0.1f;
                 Character pl = ItemCopies.CurrentPlayer();
-                if (!ItemCopies.KeepBonus(ref _values, ref _owner, pl, pl != null && pl.stat != null && EffectActive(pl),
+                if (!ItemCopies.KeepBonus(ref _values, ref _owner, pl, pl != null && pl.stat != null && EffectActive(pl), null,
                     new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage, MagicBonus))) return;
                 _activations++;
                 Probe.Append("mages mana bracelet: 效果生效 ⇒ 魔法攻击力 +" + (MagicBonus * 100).ToString("0") + "%（第 " + _activations + " 次）");

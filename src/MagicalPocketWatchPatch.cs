@@ -37,7 +37,7 @@ namespace StrongerItems
                 _next = Time.time + 0.25f;
                 Character pl = ItemCopies.CurrentPlayer();
                 ItemCopies.KeepBonus(ref _values, ref _owner, pl, pl != null && pl.stat != null && ItemCopies.Count(pl, ItemName) > 0,
-                    new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage, MagicBonus), "magical pocket watch: 魔法攻击力 +" + (MagicBonus * 100).ToString("0") + "%（加算）");
+                    "magical pocket watch: 魔法攻击力 +" + (MagicBonus * 100).ToString("0") + "%（加算）", new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage, MagicBonus));
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] magical pocket watch tick failed: " + e); }
         }
