@@ -20,8 +20,7 @@ namespace StrongerItems
         /// <summary>Copies of the chest the current player holds; 0 when none or on any error.</summary>
         internal static int CountHeld()
         {
-            try { return Math.Max(0, ItemCopies.Count(ItemName)); }
-            catch { return 0; }
+            return ItemCopies.Count(ItemName);
         }
 
         // 每次装上（SetOwner 后置）都把触发器能力的 _cooldownTime 写成 0.5
