@@ -32,7 +32,7 @@ namespace StrongerItems
         };
 
         private static int _tier = -1;            // -1：手上不是巫师
-        private static Character _player;
+        private static Character _player, _owner;
         private static ValueGauge _gauge;
         private static int _stacks;
         private static float _until, _next;
@@ -97,17 +97,11 @@ namespace StrongerItems
             {
                 if (!__result || _tier < 1 || __0 == null || __0 != _player || __1 == null || __1.kind != CharacterStatus.Kind.Burn) return;
                 if (__instance == null || __instance._character == _player) return;
-                int cap = BaseStacks + ArsonCount(_player);
+                int cap = BaseStacks + ItemDataTweaksPatch.InscriptionCount(_player, Inscription.Key.Arson);
                 _stacks = Math.Min(cap, _stacks + 1);
                 _until = Time.time + BuffDuration;
                 double mult = 1.0 + AmpPerStack[_tier] * _stacks;
-                if (_values == null)
-                {
-                    _values = new Stat.Values(new Stat.Value(Stat.Category.Percent, Stat.Kind.MagicAttackDamage, mult));
-                    _player.stat.AttachValues(_values);
-                }
-                else _values.values[0].value = mult;
-                _player.stat.Update();
+                ItemCopies.KeepBonus(ref _values, ref _owner, _player, true, null, new Stat.Value(Stat.Category.Percent, Stat.Kind.MagicAttackDamage, mult));
                 Probe.Append("wizard mana: 施加火伤 ⇒ 魔法增幅 " + _stacks + "/" + cap + " 层（×" + mult.ToString("0.###") + "，10 秒）");
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] wizard mana burn failed: " + e); }
@@ -116,18 +110,10 @@ namespace StrongerItems
         // 三条旁注依次给稀有、史诗、传说
         private static int Tier(Rarity r) => r == Rarity.Legendary ? 2 : r == Rarity.Epic ? 1 : r == Rarity.Rare ? 0 : -1;
 
-        private static int ArsonCount(Character pl)
-        {
-            try { return pl.playerComponents.inventory.synergy.inscriptions[Inscription.Key.Arson].count; }
-            catch { return 0; }
-        }
-
         private static void ClearBuff()
         {
             _stacks = 0;
-            if (_values == null) return;
-            try { if (_player != null && _player.stat != null) { _player.stat.DetachValues(_values); _player.stat.Update(); } } catch { }
-            _values = null;
+            ItemCopies.KeepBonus(ref _values, ref _owner, _player, false, null);
         }
 
         internal static void SelfCheck()
