@@ -48,11 +48,8 @@ namespace StrongerItems
                 {
                     // 冷却放大等于削弱，剩余时间是运行状态，都跳过
                     if (f.IsInitOnly || f.Name.IndexOf("cooldown", StringComparison.OrdinalIgnoreCase) >= 0 || f.Name.IndexOf("remain", StringComparison.OrdinalIgnoreCase) >= 0) continue;
-                    object v = f.GetValue(ability);
-                    if (v is int i) f.SetValue(ability, (int)Math.Round(i * Multiplier));
-                    else if (v is float fl) f.SetValue(ability, (float)(fl * Multiplier));
-                    else if (v is double d) f.SetValue(ability, d * Multiplier);
-                    else continue;
+                    if (f.FieldType != typeof(int) && f.FieldType != typeof(float) && f.FieldType != typeof(double)) continue;
+                    ItemDataTweaksPatch.Write(f, ability, Convert.ToDouble(f.GetValue(ability)) * Multiplier);
                     n++;
                 }
             }
