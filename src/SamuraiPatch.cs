@@ -76,9 +76,8 @@ namespace StrongerItems
                 double phys = _player.stat.GetFinal(Stat.Kind.PhysicalAttackDamage);
                 foreach (var kv in OrigCap)
                     kv.Key.maxStack = Math.Min(MaxCap, Math.Max(kv.Value, (float)Math.Floor(kv.Value * phys)));
-                int cap = MaxCap;
-                foreach (var op in _weapon.GetComponentsInChildren<Samurai2IlseomInstantAttack>(true)) op._damagePercents = Extend(op._damagePercents, cap, IlseomStep);
-                foreach (var a in MarkMods()) a._damagePercents = Extend(a._damagePercents, cap, MarkModStep);
+                foreach (var op in _weapon.GetComponentsInChildren<Samurai2IlseomInstantAttack>(true)) op._damagePercents = Extend(op._damagePercents, IlseomStep);
+                foreach (var a in MarkMods()) a._damagePercents = Extend(a._damagePercents, MarkModStep);
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] samurai tick failed: " + e); }
         }
@@ -120,12 +119,12 @@ namespace StrongerItems
         }
 
         // 超出 9 层的部分：每层在最后一格的基础上加 step
-        private static float[] Extend(float[] arr, int cap, float step)
+        private static float[] Extend(float[] arr, float step)
         {
-            if (arr == null || arr.Length == 0 || arr.Length > BaseCap + 1 || arr.Length >= cap + 1) return arr;
-            var longer = new float[cap + 1];
+            if (arr == null || arr.Length == 0 || arr.Length > BaseCap + 1) return arr;
+            var longer = new float[MaxCap + 1];
             int last = arr.Length - 1;
-            for (int i = 0; i <= cap; i++) longer[i] = i <= last ? arr[i] : arr[last] + step * (i - last);
+            for (int i = 0; i <= MaxCap; i++) longer[i] = i <= last ? arr[i] : arr[last] + step * (i - last);
             return longer;
         }
 
