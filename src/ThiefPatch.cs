@@ -31,7 +31,7 @@ namespace StrongerItems
         };
 
         private static int _tier = -1;            // -1：手上不是盗贼
-        private static Character _player;
+        private static Character _player, _owner;
         private static float _next;
         private static Stat.Values _values;       // 按持有金币算的 +物理/魔法攻击力
         private static bool _patched;
@@ -79,19 +79,11 @@ namespace StrongerItems
         {
             try
             {
-                if (_player == null || _player.stat == null) return;
                 double v = percent * 0.01;
-                if (_values == null)
-                {
-                    if (percent <= 0) return;
-                    _values = new Stat.Values(new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.PhysicalAttackDamage, v),
-                                              new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage, v));
-                    _player.stat.AttachValues(_values);
-                }
-                else if (_values.values[0].value == v) return;
-                else { _values.values[0].value = v; _values.values[1].value = v; }
-                _player.stat.Update();
-                Probe.Append("thief: 持有 " + GameData.Currency.gold.balance + " 金币 ⇒ 物理/魔法攻击力 +" + percent + "%");
+                if (ItemCopies.KeepBonus(ref _values, ref _owner, _player, percent > 0 && _player != null && _player.stat != null, null,
+                        new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.PhysicalAttackDamage, v),
+                        new Stat.Value(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage, v)))
+                    Probe.Append("thief: 持有 " + GameData.Currency.gold.balance + " 金币 ⇒ 物理/魔法攻击力 +" + percent + "%");
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] thief bonus failed: " + e); }
         }
