@@ -58,7 +58,7 @@ namespace StrongerItems
                 _gauge = _weapon != null ? _weapon.gauge as ValueGauge : null;
                 _rage = _weapon != null && IsRage(pl, _weapon);
                 if (_weapon == null) return;
-                ItemTextPatch.AppendWeaponNoteOnce(NoteKeys, _weapon, Note);
+                ItemTextPatch.AppendNoteOnce(NoteKeys, "weapon", _weapon.name, Note);
                 if (_rage && _rageSkill != null && _rageSkill.cooldown != null && _rageSkill.cooldown.time != null)
                     _rageSkill.cooldown.time.remainTime = 0f;
             }

@@ -51,9 +51,7 @@ namespace StrongerItems
                 {
                     if (q == null || (q.name ?? "").IndexOf(QuintName, StringComparison.OrdinalIgnoreCase) < 0) continue;
                     _held = true;
-                    if (GameResources.LocalizationStringResource.instance == null) break;
-                    string key = "quintessence/" + q.name.Replace("(Clone)", "").Trim() + "/desc";
-                    if (NoteKeys.Add(key)) ItemTextPatch.AppendNoteByKey(key, Note);
+                    ItemTextPatch.AppendNoteOnce(NoteKeys, "quintessence", q.name, Note);
                     break;
                 }
             }

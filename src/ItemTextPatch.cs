@@ -225,11 +225,12 @@ namespace StrongerItems
             catch (Exception e) { Probe.Append("item text: runtime note failed: " + e.Message); }
         }
 
-        // Appends a skull's note to its weapon/<name>/desc row, once per key in the caller's set.
-        internal static void AppendWeaponNoteOnce(HashSet<string> done, Characters.Gear.Weapons.Weapon weapon, string note)
+        // Appends a note to the <kind>/<name>/desc row (a skull's weapon/, an essence's quintessence/),
+        // once per key in the caller's set.
+        internal static void AppendNoteOnce(HashSet<string> done, string kind, string name, string note)
         {
             if (GameResources.LocalizationStringResource.instance == null) return;
-            string key = "weapon/" + weapon.name.Replace("(Clone)", "").Trim() + "/desc";
+            string key = kind + "/" + name.Replace("(Clone)", "").Trim() + "/desc";
             if (done.Add(key)) AppendNoteByKey(key, note);
         }
 

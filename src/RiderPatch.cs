@@ -71,7 +71,7 @@ namespace StrongerItems
                 bool rider = w != null && (w.name ?? "").IndexOf(SkullName, StringComparison.OrdinalIgnoreCase) >= 0;
                 _tier = !rider ? -1 : w.rarity == Rarity.Legendary ? 1 : w.rarity == Rarity.Epic ? 0 : -1;
                 _gauge = _tier >= 0 ? w.gauge as ValueGauge : null;
-                if (_tier >= 0) ItemTextPatch.AppendWeaponNoteOnce(NoteKeys, w, Notes[_tier]);
+                if (_tier >= 0) ItemTextPatch.AppendNoteOnce(NoteKeys, "weapon", w.name, Notes[_tier]);
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] rider tick failed: " + e); }
         }

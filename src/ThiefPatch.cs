@@ -66,7 +66,7 @@ namespace StrongerItems
                 Weapon w = pl != null && pl.playerComponents != null ? pl.playerComponents.inventory.weapon.current : null;
                 _tier = w != null && (w.name ?? "").IndexOf(SkullName, StringComparison.OrdinalIgnoreCase) >= 0 ? Tier(w.rarity) : -1;
                 if (_tier < 0) { SetBonus(0); return; }
-                ItemTextPatch.AppendWeaponNoteOnce(NoteKeys, w, Notes[_tier]);
+                ItemTextPatch.AppendNoteOnce(NoteKeys, "weapon", w.name, Notes[_tier]);
                 SetBonus(_tier > 0 ? GameData.Currency.gold.balance / GoldPerPercent[_tier] : 0);
             }
             catch (Exception e) { Plugin.Log?.LogError("[STRONGERITEMS] thief tick failed: " + e); }

@@ -70,7 +70,7 @@ namespace StrongerItems
                 _tier = w != null && (w.name ?? "").IndexOf(SkullName, StringComparison.OrdinalIgnoreCase) >= 0 ? Tier(w.rarity) : -1;
                 _gauge = _tier >= 0 ? w.gauge as ValueGauge : null;
                 if (_tier < 0) { ClearBuff(); return; }
-                ItemTextPatch.AppendWeaponNoteOnce(NoteKeys, w, Notes[_tier]);
+                ItemTextPatch.AppendNoteOnce(NoteKeys, "weapon", w.name, Notes[_tier]);
                 // 只往上抬，同一把武器抬一次后不再改
                 if (_gauge != null && _gauge.maxValue < MaxMana[_tier]) _gauge.maxValue = MaxMana[_tier];
                 if (_stacks > 0 && (Time.time > _until || AmpPerStack[_tier] <= 0)) ClearBuff();
