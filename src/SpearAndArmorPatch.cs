@@ -44,12 +44,7 @@ namespace StrongerItems
                     && (item.keyword1 == Inscription.Key.Fortress || item.keyword2 == Inscription.Key.Fortress);
                 if (!spear && !armor) return;
                 bool changed = DashToAmplify(item._stat);
-                if (armor)
-                {
-                    if (item.keyword1 == Inscription.Key.Fortress) { item.keyword1 = Inscription.Key.Chase; changed = true; }
-                    if (item.keyword2 == Inscription.Key.Fortress) { item.keyword2 = Inscription.Key.Chase; changed = true; }
-                    if (changed && item.owner != null && item.owner.playerComponents != null) item.owner.playerComponents.inventory.UpdateSynergy();
-                }
+                if (armor && ItemDataTweaksPatch.SwapKeyword(item, Inscription.Key.Fortress, Inscription.Key.Chase, "spear & armor")) changed = true;
                 if (changed)
                 {
                     _changed++;
