@@ -25,6 +25,7 @@ using UnityEngine.UI;
 using Xunit;
 using Action = Characters.Actions.Action;
 
+using static StrongerItems.Tests.Game;
 namespace StrongerItems.Tests
 {
     public class ItemJobsATests
@@ -319,13 +320,6 @@ namespace StrongerItems.Tests
             child = new GameObject("Trigger");
             child.transform.SetParent(item.transform);
             return item;
-        }
-
-        private static Weapon Wield(Character player, string name)
-        {
-            var weapon = new GameObject(name).AddComponent<Weapon>();
-            player.playerComponents.inventory.weapon.current = weapon;
-            return weapon;
         }
 
         private static Motion Motion(string name) => new GameObject(name).AddComponent<Motion>();

@@ -15,6 +15,7 @@ using Xunit;
 using Kind = Characters.Stat.Kind;
 using Cat = Characters.Stat.Category;
 
+using static StrongerItems.Tests.Game;
 namespace StrongerItems.Tests
 {
     public class ItemJobsBTests
@@ -229,28 +230,6 @@ namespace StrongerItems.Tests
             pl.Attack(Game.NewEnemy(), ref d);
             Assert.Equal(1, motions.Count(m => m == Damage.MotionType.Item));
             Assert.True(Started.Logged("despair & pain: 普攻命中且满层"));
-        }
-
-        private static Weapon Wield(Character pl, string name, Rarity rarity = Rarity.Common, bool activate = true)
-        {
-            var w = new GameObject(name).AddComponent<Weapon>();
-            w.rarity = rarity;
-            if (activate) pl.playerComponents.inventory.weapon.current = w;
-            return w;
-        }
-
-        private static ValueGauge Gauge(Weapon w)
-        {
-            var g = w.gameObject.AddComponent<ValueGauge>();
-            w._gauge = g;
-            return g;
-        }
-
-        private static T Child<T>(Component parent, string name) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform);
-            return go.AddComponent<T>();
         }
 
         private static ApplyStatus Freeze(Weapon w, int chance)

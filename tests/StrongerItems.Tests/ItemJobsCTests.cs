@@ -16,6 +16,7 @@ using UnityEngine;
 using Xunit;
 using GameAction = Characters.Actions.Action;
 
+using static StrongerItems.Tests.Game;
 namespace StrongerItems.Tests
 {
     public class ItemJobsCTests
@@ -282,13 +283,6 @@ namespace StrongerItems.Tests
         }
 
         private static int Carriers() => Object.FindObjectsOfType<Character>().Count(c => c.carryingTreasure && !c.health.dead);
-
-        private static Character Enemy(double hp, Vector3 position = default)
-        {
-            var e = Game.NewEnemy(position);
-            e.health.SetHealth(hp, hp);
-            return e;
-        }
 
         private static void Hit(Character attacker, Character target, double amount, Damage.Attribute attribute)
         {

@@ -213,7 +213,7 @@ namespace StrongerItems.Tests
             var pl = NewRun();
             var sword = new Skeleton_SwordPassive { _chance = 10, _chanceWithBonus = 50 };
             pl.ability.Add(sword);
-            NewWeapon(pl, "Skeleton_Sword", Characters.Rarity.Legendary);
+            Game.Gauge(Game.Wield(pl, "Skeleton_Sword", Characters.Rarity.Legendary));
             Started.Pump(0.6f);
             Assert.Equal(20, sword._chance);
             Assert.Equal(70, sword._chanceWithBonus);
@@ -229,7 +229,7 @@ namespace StrongerItems.Tests
         public void WizardManaPatch()
         {
             var pl = NewRun();
-            var gauge = NewWeapon(pl, "Wizard_3", Characters.Rarity.Legendary);
+            var gauge = Game.Gauge(Game.Wield(pl, "Wizard_3", Characters.Rarity.Legendary));
             gauge.maxValue = 150;
             Started.Pump(0.3f);
             Assert.Equal(250f, gauge.maxValue);
@@ -276,16 +276,6 @@ namespace StrongerItems.Tests
             var d = new Damage(new Attacker(attacker), 10, Vector2.zero, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Basic);
             pl.health.TakeDamage(ref d, out double dealt);
             return dealt;
-        }
-
-        private static ValueGauge NewWeapon(Character pl, string name, Characters.Rarity rarity)
-        {
-            var go = new GameObject(name);
-            var w = go.AddComponent<Weapon>();
-            w.rarity = rarity;
-            w._gauge = go.AddComponent<ValueGauge>();
-            pl.playerComponents.inventory.weapon.current = w;
-            return (ValueGauge)w._gauge;
         }
     }
 }

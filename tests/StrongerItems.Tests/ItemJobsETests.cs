@@ -13,6 +13,7 @@ using Action = Characters.Actions.Action;
 using ChargeAction = Characters.Actions.ChargeAction;
 using Motion = Characters.Actions.Motion;
 
+using static StrongerItems.Tests.Game;
 namespace StrongerItems.Tests
 {
     public class ItemJobsETests
@@ -230,14 +231,6 @@ namespace StrongerItems.Tests
             Assert.True(Started.Logged("prism diag: SummonOperationRunner._operationRunner -> 预制体 'PrismDiagSummon' 的组件类（1 个）: Characters.OperationRunner"));
         }
 
-        private static Weapon Wield(Character pl, string name, Rarity rarity)
-        {
-            var w = new GameObject(name).AddComponent<Weapon>();
-            w.rarity = rarity;
-            pl.playerComponents.inventory.weapon.current = w;
-            return w;
-        }
-
         private static GameObject Child(GameObject parent, string name)
         {
             var go = new GameObject(name);
@@ -246,11 +239,5 @@ namespace StrongerItems.Tests
         }
 
         private static Item NewItem(string name) => new GameObject(name).AddComponent<Item>();
-
-        private static void Hold(Character pl, Item item)
-        {
-            pl.playerComponents.inventory.item.items.Add(item);
-            item.SetOwner(pl);
-        }
     }
 }

@@ -16,6 +16,7 @@ using Xunit;
 using GameAction = Characters.Actions.Action;
 using Key = Characters.Gear.Synergy.Inscriptions.Inscription.Key;
 
+using static StrongerItems.Tests.Game;
 namespace StrongerItems.Tests
 {
     public class ItemJobsFTests
@@ -254,13 +255,6 @@ namespace StrongerItems.Tests
             Assert.Equal(0, runner.summoned);
             p.RaiseStartAction(Action(GameAction.Type.Skill));
             Assert.Equal(1, runner.summoned);
-        }
-
-        private static Character Enemy(double hp)
-        {
-            var e = Game.NewEnemy();
-            e.health.SetHealth(hp, hp);
-            return e;
         }
 
         private static GameAction Action(GameAction.Type type)

@@ -12,6 +12,7 @@ using Xunit;
 using Key = Characters.Gear.Synergy.Inscriptions.Inscription.Key;
 using OmenInstance = Characters.Abilities.Items.OmenManaCycle.Instance;
 
+using static StrongerItems.Tests.Game;
 namespace StrongerItems.Tests
 {
     public class ItemJobsGTests
@@ -230,12 +231,6 @@ namespace StrongerItems.Tests
             p.playerComponents.inventory.item.items.Remove(desair);
             Started.Pump(0.6f);
             Assert.Equal(3f, sd.minAttackDamage);
-        }
-
-        private static void Hold(Character p, Item item)
-        {
-            p.playerComponents.inventory.item.items.Add(item);
-            item.SetOwner(p);
         }
 
         private static T Ab<T>(Item item, T ability) where T : Ability

@@ -17,6 +17,7 @@ using GameAction = Characters.Actions.Action;
 using Kind = Characters.Stat.Kind;
 using Cat = Characters.Stat.Category;
 
+using static StrongerItems.Tests.Game;
 namespace StrongerItems.Tests
 {
     public class ItemJobsHTests
@@ -25,7 +26,7 @@ namespace StrongerItems.Tests
         public void SpiritAttackIntervalPatch_HalvesTheSpiritsInterval()
         {
             var p = Game.NewPlayer();
-            var spirit = Child<Spirit>(new GameObject("SylphidWindSpirit"), "Body");
+            var spirit = Child<Spirit>(new GameObject("SylphidWindSpirit").transform, "Body");
             spirit._attackInterval = 2f;
             spirit.Initialize(p);
             Assert.Equal(1f, spirit._attackInterval);
@@ -38,7 +39,7 @@ namespace StrongerItems.Tests
             var p = Game.NewPlayer();
             var item = Game.GiveItem(p, "FrostGiantsLeather");
             var ab = new FrostGiantsLeather { _buffTime = 5f, _cooldownTime = 30f };
-            Child<FrostGiantsLeatherComponent>(item.gameObject, "Ability")._ability = ab;
+            Child<FrostGiantsLeatherComponent>(item, "Ability")._ability = ab;
             item.SetOwner(p);
             Assert.Equal(20f, ab._buffTime);
             Assert.Equal(10f, ab._cooldownTime);
@@ -53,10 +54,10 @@ namespace StrongerItems.Tests
         {
             var p = Game.NewPlayer();
             var item = Game.GiveItem(p, "FrostWitchsStaff");
-            var trig = Child<OnApplyStatusComponent>(item.gameObject, "Trigger")._trigger;
+            var trig = Child<OnApplyStatusComponent>(item, "Trigger")._trigger;
             trig._cooldownTime = 1f;
             var stack = new StackableStatBonus { _maxStack = 10, stack = 10 };
-            Child<StackableStatBonusComponent>(item.gameObject, "Stacks")._ability = stack;
+            Child<StackableStatBonusComponent>(item, "Stacks")._ability = stack;
             item.SetOwner(p);
             Assert.Equal(0.2f, trig._cooldownTime);
             Started.Pump(0.5f);
@@ -79,10 +80,10 @@ namespace StrongerItems.Tests
         {
             var p = Game.NewPlayer();
             var item = Game.GiveItem(p, "Rosary");
-            var air = Child<AirAndGroundAbility>(item.gameObject, "Air");
+            var air = Child<AirAndGroundAbility>(item, "Air");
             air._type = AirAndGroundAbility.Type.Air;
             air._owner = p;
-            var effect = Child<OperationByTriggerComponent>(item.gameObject, "Effect");
+            var effect = Child<OperationByTriggerComponent>(item, "Effect");
             effect._ability = new OperationByTrigger();
             air._abilityComponent = effect;
             air.OnJump();
@@ -236,13 +237,6 @@ namespace StrongerItems.Tests
             Started.Pump(10.5f);
             Assert.Equal(1.0, p.stat.Get(Cat.Percent, Kind.TakingDamage), 6);
             Map.Instance = map;
-        }
-
-        private static T Child<T>(GameObject parent, string name) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform);
-            return go.AddComponent<T>();
         }
 
         private static SweepAttack Sweep(string name, int min, int max)
