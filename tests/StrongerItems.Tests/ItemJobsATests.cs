@@ -24,8 +24,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 using Action = Characters.Actions.Action;
-
 using static StrongerItems.Tests.Game;
+
 namespace StrongerItems.Tests
 {
     public class ItemJobsATests

@@ -14,8 +14,8 @@ using UnityEngine;
 using Xunit;
 using Kind = Characters.Stat.Kind;
 using Cat = Characters.Stat.Category;
-
 using static StrongerItems.Tests.Game;
+
 namespace StrongerItems.Tests
 {
     public class ItemJobsBTests

@@ -15,8 +15,8 @@ using Characters.Gear.Weapons.Gauges;
 using UnityEngine;
 using Xunit;
 using GameAction = Characters.Actions.Action;
-
 using static StrongerItems.Tests.Game;
+
 namespace StrongerItems.Tests
 {
     public class ItemJobsCTests

@@ -12,8 +12,8 @@ using Xunit;
 using Action = Characters.Actions.Action;
 using ChargeAction = Characters.Actions.ChargeAction;
 using Motion = Characters.Actions.Motion;
-
 using static StrongerItems.Tests.Game;
+
 namespace StrongerItems.Tests
 {
     public class ItemJobsETests

@@ -15,8 +15,8 @@ using UnityEngine;
 using Xunit;
 using GameAction = Characters.Actions.Action;
 using Key = Characters.Gear.Synergy.Inscriptions.Inscription.Key;
-
 using static StrongerItems.Tests.Game;
+
 namespace StrongerItems.Tests
 {
     public class ItemJobsFTests

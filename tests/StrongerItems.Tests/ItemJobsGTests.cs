@@ -11,8 +11,8 @@ using UnityEngine;
 using Xunit;
 using Key = Characters.Gear.Synergy.Inscriptions.Inscription.Key;
 using OmenInstance = Characters.Abilities.Items.OmenManaCycle.Instance;
-
 using static StrongerItems.Tests.Game;
+
 namespace StrongerItems.Tests
 {
     public class ItemJobsGTests

@@ -16,8 +16,8 @@ using Xunit;
 using GameAction = Characters.Actions.Action;
 using Kind = Characters.Stat.Kind;
 using Cat = Characters.Stat.Category;
-
 using static StrongerItems.Tests.Game;
+
 namespace StrongerItems.Tests
 {
     public class ItemJobsHTests
