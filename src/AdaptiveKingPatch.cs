@@ -70,7 +70,7 @@ namespace StrongerItems
                 if (!_active || __instance == null || hitInfo == null) return;
                 if (_statOwnerField == null) return;
                 Character owner = _statOwnerField.GetValue(__instance) as Character;
-                if (owner == null) return;
+                if (owner == null || owner.GetInstanceID() != _playerId) return;
                 // 只改写本体动作段：普攻 / 技能 / 冲刺 / 切换
                 Damage.MotionType motionType = hitInfo.motionType;
                 // Item, status and other motion types keep their own attribute.
