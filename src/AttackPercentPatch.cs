@@ -132,6 +132,7 @@ namespace StrongerItems
                 // player; its totals start over, so the next Tick applies them to it.
                 if (__instance == null || __instance.type != Character.Type.Player) return;
                 _player = __instance;
+                _values = null;
                 _appliedPhysical = _appliedMagic = -1;
                 StrongerItems.Ticker.Register(delegate { Tick(); });
                 Probe.Append("attack percent: 已启动（审判之日 +50% 物/魔攻；友谊的证明 每层 +10%）");
