@@ -483,11 +483,12 @@ namespace StrongerItems
                 {
                     double cap = Cap(pl.health);
                     double currentRaw = pl.health.currentHealth;
-                    // Prefers the last non-berserker reading for this same player instance. For
-                    // example, a reading of 90 with a maximum of 100 gives a target of 45, while a
-                    // reading of 100 gives 50, which equals the cap. Without a usable reading, the
+                    // Prefers the last non-berserker reading for this same player instance while
+                    // health sits at the cap, which may have pulled it down. For example, a reading
+                    // of 90 with a maximum of 100 gives a target of 45, while a reading of 100 gives
+                    // 50, which equals the cap. Below the cap, or without a usable reading, the
                     // current health is halved instead.
-                    double halveBase = (_lastHpId == pl.GetInstanceID() && _lastHp > 0) ? _lastHp : currentRaw;
+                    double halveBase = (_lastHpId == pl.GetInstanceID() && _lastHp > 0 && currentRaw >= cap) ? _lastHp : currentRaw;
                     double target = halveBase * 0.5;
                     if (cap > 0 && target > cap) target = cap;
                     // When both the base and the target are zero, nothing is written and nothing
