@@ -337,13 +337,17 @@ namespace StrongerItems
                 int level = UpgradeLevel(pl, "HardShell");
                 int amount = level >= 2 ? 10 : 5;
                 int maxAmount = level >= 2 ? 40 : 20;
-                StackableShield sh = new StackableShield((float)amount);
+                if (_hardShell == null) _hardShell = new StackableShield((float)amount);
+                StackableShield sh = _hardShell;
+                System.Reflection.FieldInfo amtF = AccessTools.Field(typeof(StackableShield), "_amount");
+                if (amtF != null) amtF.SetValue(sh, (float)amount);
                 sh.duration = 10f;   // 10s
                 // The cap is private and is set by reflection. If the field is not found, the new
                 // shield keeps its constructed cap.
                 System.Reflection.FieldInfo maxF = AccessTools.Field(typeof(StackableShield), "_maxAmount");
                 if (maxF != null) maxF.SetValue(sh, maxAmount);
-                // Each skill use adds a separate shield ability to the player.
+                // Each skill use adds the one shared shield ability to the player, so all uses
+                // share a single cap.
                 pl.ability.Add(sh);
                 if (_log < 10) { _log++; Probe.Append("dark upgrades: 硬壳释放技能 ⇒ 护盾 +" + amount + "，最多 " + maxAmount + "，10 秒"); }
             }
@@ -993,6 +997,7 @@ namespace StrongerItems
         /// </summary>
         static int _achievementLmId;
         static bool _achievementPurged;   // the original effect is detached once, not every 0.25s
+        static StackableShield _hardShell;
         /// <summary>
         /// True once the current buff activation has had its 15-second refresh.
         /// </summary>
