@@ -180,9 +180,8 @@ namespace StrongerItems
                 bool frozen = nm.IndexOf(NameFrozen, StringComparison.Ordinal) >= 0
                     || nm.IndexOf("GlacialSkull_3", StringComparison.OrdinalIgnoreCase) >= 0
                     || nm.IndexOf("Frozen Soul", StringComparison.OrdinalIgnoreCase) >= 0;
-                // With any other weapon, the flags from the last matching weapon stay as they
-                // were.
-                if (!ancient && !frozen) return;
+                // With any other weapon, both flags are cleared so no roll or auto-cast applies.
+                if (!ancient && !frozen) { _isAncient = false; _isFrozenSoul = false; return; }
                 _isAncient = ancient;
                 // When the combined name matches both items, Ancient wins. Frozen Soul is then
                 // false, so the auto-cast and the 100% area chance never apply together with the
@@ -1215,8 +1214,9 @@ namespace StrongerItems
         static void CaptureAssets()
         {
             // Runs only while the capture window is open, because walking the whole player
-            // hierarchy on every throttled tick is otherwise wasted.
-            if (Time.time > _captureUntil) return;
+            // hierarchy on every throttled tick is otherwise wasted. Once both a base amount and
+            // a HitInfo are known, the scan is skipped while the window stays open for recording.
+            if (Time.time > _captureUntil || (_iceRiverBase >= 0 && _iceRiverHitInfo != null)) return;
             try
             {
                 var pl = _player;
@@ -1251,10 +1251,8 @@ namespace StrongerItems
                     _captureLogs++;
                     Probe.Append("[冰河] 抓取：候选 " + cand + " 个，base=" + _iceRiverBase + "，hitInfo=" + (_iceRiverHitInfo != null ? "ok" : "null") + "（path 含 Ice/Frost/冰）");
                 }
-                // Once both a base amount and a HitInfo are known, the window is closed by setting
-                // it to -1. CaptureAssets and DumpCaptureWindow then stop scanning the player
-                // hierarchy until the next icy action reopens it.
-                if (_iceRiverBase >= 0 && _iceRiverHitInfo != null) _captureUntil = -1f;
+                // Once both a base amount and a HitInfo are known, later ticks skip this scan, and
+                // the window keeps running so segments and damage samples are still recorded.
             }
             catch { }
         }
