@@ -509,6 +509,10 @@ namespace StrongerItems
         internal static void ResetRun()
         {
             // Static state outlives a run, so every field goes back to its starting value here.
+            if (_tracked != null)
+                _tracked.onStartAction -= OnStartAction;
+            foreach (Characters.Actions.Action a in HookedActions.Values)
+                if (a != null) a.onEnd -= OnSkillEnd;
             _logs = 0;
             _tracked = null;
             _weaponId = 0;
