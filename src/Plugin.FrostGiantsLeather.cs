@@ -176,9 +176,9 @@ namespace StrongerItems
             double bonus = _protectionActive ? _freezeStacks * MagicPercentPerFreeze : 0;
             if (bonus > 0)
             {
-                // The attached value is (1 + bonus) scaled by the copy count. Example: 2 freezes
-                // and a count of 1 give 1.08, and a count of 2 gives 2.16.
-                _values = new Stat.Values(new Stat.Value(Stat.Category.Percent, Stat.Kind.MagicAttackDamage, (1d + bonus) * ItemCopies.CountAtLeastOne(ItemName)));
+                // The attached value is 1 plus the bonus scaled by the copy count. Example: 2 freezes
+                // and a count of 1 give 1.08, and a count of 2 gives 1.16.
+                _values = new Stat.Values(new Stat.Value(Stat.Category.Percent, Stat.Kind.MagicAttackDamage, 1d + bonus * ItemCopies.CountAtLeastOne(ItemName)));
                 stat.AttachValues(_values);
             }
             stat.Update();
