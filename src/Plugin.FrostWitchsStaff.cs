@@ -142,8 +142,8 @@ namespace StrongerItems
             if (_values != null) { stat.DetachValues(_values); _values = null; }
             if (apply)
             {
-                // With a copy count of 1 the value is (1 + 0.10) * 1 = 1.1.
-                _values = new Stat.Values(new Stat.Value(Stat.Category.Percent, Stat.Kind.MagicAttackDamage, (1 + MagicPercentOnMaxStack) * ItemCopies.CountAtLeastOne(ItemName)));
+                // With a copy count of 1 the value is 1 + 0.10 * 1 = 1.1.
+                _values = new Stat.Values(new Stat.Value(Stat.Category.Percent, Stat.Kind.MagicAttackDamage, 1 + MagicPercentOnMaxStack * ItemCopies.CountAtLeastOne(ItemName)));
                 stat.AttachValues(_values);
             }
             stat.Update();
