@@ -211,7 +211,7 @@ namespace StrongerItems
             InstallPatches("FrostWitchsStaffPatch", () => { harmony.PatchAll(typeof(FrostWitchsStaffPatch)); FrostWitchsStaffPatch.SelfCheck(); });
             InstallPatches("MagicalPocketWatchPatch", () => { harmony.PatchAll(typeof(MagicalPocketWatchPatch)); MagicalPocketWatchPatch.SelfCheck(); });
             InstallPatches("LandingGracePatch", () => { harmony.PatchAll(typeof(LandingGracePatch)); LandingGracePatch.SelfCheck(); });
-            InstallPatches("PrismSuperPartPatch", () => { harmony.PatchAll(typeof(PrismSuperPartPatch)); PrismSuperPartPatch.SelfCheck(); });
+            InstallPatches("PrismSuperPartPatch", () => { PrismSuperPartPatch.SelfCheck(); });
             InstallPatches("SymbolOfDeathPatch", () => { SymbolOfDeathPatch.Install(harmony); harmony.PatchAll(typeof(SymbolOfDeathPatch)); });
             InstallPatches("AttackDamageBoostPatch", () => AttackDamageBoostPatch.InstallOnce(harmony));
             InstallPatches("RavenLordPatch", () => RavenLordPatch.InstallOnce(harmony));
