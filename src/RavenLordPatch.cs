@@ -86,7 +86,7 @@ namespace StrongerItems
         // ── 士兵存活时间改成 30 秒（玩家要求）────────────────────────
         // 不开关士兵物体，只改它已经有的存活时间数据：
         //   1) 给 Minion.lifeTime 的 setter 挂前缀：召唤方写的值小于 30 时压成 30；
-        //   2) 心跳扫到士兵时重置 _elapsedLifeTime。
+        //   2) 心跳扫到士兵时把不足 30 秒的 lifeTime 改写成 30。
         static Type _minionType;
         static PropertyInfo _lifeProp;
         static FieldInfo _lifeField;
@@ -480,7 +480,7 @@ namespace StrongerItems
         }
 
         /// <summary>
-        /// 心跳里对每只乌鸦士兵调用：存活时间不足 30 秒（且大于 0.5 秒）时重置它的 _elapsedLifeTime；
+        /// 心跳里对每只乌鸦士兵调用：存活时间不足 30 秒（且大于 0.5 秒）时把它的 lifeTime 改写成 30 秒；
         /// 只改数据，不开关物体。
         /// </summary>
         static void TryExtendLifetime(GameObject root)
@@ -524,12 +524,12 @@ namespace StrongerItems
                 // few such cases trigger a field dump instead.
                 if (life <= 0.5f) { if (_compDumpReports < 3) { _compDumpReports++; DumpSuspectFields(root); } return; }   // 时长异常 ⇒ 只诊断，别动
                 bool wrote = false;
-                // Zeroing _elapsedLifeTime restarts the soldier's countdown. This happens on every
-                // heartbeat for as long as lifeTime stays below RavenLifetime.
+                // Raising lifeTime to RavenLifetime lets the soldier's own countdown run on, so it
+                // expires thirty seconds after it started.
                 if (RavenBorn.ContainsKey(root))
                 {
-                    // 重置它自己的计时器
-                    mmin._elapsedLifeTime = 0f;
+                    // 改写它自己的存活时间
+                    mmin.lifeTime = RavenLifetime;
                     wrote = true;
                 }
                 if (!wrote)
