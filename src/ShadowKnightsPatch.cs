@@ -34,6 +34,10 @@ namespace StrongerItems
         // Per-stack expiry times (Time.time at expiry); oldest first
         private static readonly List<float> Stacks = new List<float>(32);
 
+        // Hit infos belonging to the essence and its shadows; the flag marks that the last computed hit used one
+        private static readonly HashSet<Characters.Operations.HitInfo> EssenceHits = new HashSet<Characters.Operations.HitInfo>();
+        private static bool _lastEssenceHit;
+
         private static MethodInfo _use, _spawn, _takeDamage, _getDamage;
         private static string _entityName;
         private static Characters.Stat.Values _values;
@@ -425,6 +429,7 @@ namespace StrongerItems
                             continue;
                         }
                         motion.SetValue(hit, Characters.Damage.MotionType.Skill);
+                        EssenceHits.Add(hit);
                         patched++;
                     }
                 }
@@ -439,6 +444,7 @@ namespace StrongerItems
         {
             try
             {
+                _lastEssenceHit = hitInfo != null && EssenceHits.Contains(hitInfo);
                 if (__instance == null || hitInfo == null)
                 {
                     return;
@@ -472,6 +478,8 @@ namespace StrongerItems
                     return;
                 }
                 motionField.SetValue(hitInfo, Characters.Damage.MotionType.Skill);
+                EssenceHits.Add(hitInfo);
+                _lastEssenceHit = true;
                 _skillPatched++;
                 if (_dumpReports < 8)
                 {
@@ -498,6 +506,8 @@ namespace StrongerItems
             // the victim before this hit, so a killing blow still adds a stack.
             try
             {
+                bool essenceHit = _lastEssenceHit;
+                _lastEssenceHit = false;
                 if (__instance == null)
                 {
                     return;
@@ -520,10 +530,10 @@ namespace StrongerItems
                 Characters.Character attacker = damage.attacker.character;
                 // Count typed, non-additional, non-item damage delivered as quintessence or skill motion.
                 bool qualify = damage.attackType != Characters.Damage.AttackType.None && damage.attackType != Characters.Damage.AttackType.Additional && damage.motionType != Characters.Damage.MotionType.Item;
-                // Skill motion is accepted as well as Quintessence because the essence's hit infos
-                // are rewritten to Skill elsewhere in this class. The attacker is not checked; it
-                // is read only for the log.
-                bool viaShadow = damage.motionType == Characters.Damage.MotionType.Quintessence || damage.motionType == Characters.Damage.MotionType.Skill;
+                // Skill motion is accepted as well as Quintessence only when the hit used one of the
+                // essence's hit infos, which are rewritten to Skill elsewhere in this class. The
+                // attacker is not checked; it is read only for the log.
+                bool viaShadow = damage.motionType == Characters.Damage.MotionType.Quintessence || (damage.motionType == Characters.Damage.MotionType.Skill && essenceHit);
                 if (qualify && viaShadow)
                 {
                     // Each qualifying hit gets its own stack with its own 10 s expiry, and the
@@ -554,6 +564,8 @@ namespace StrongerItems
         internal static void ResetRun()
         {
             Stacks.Clear();
+            EssenceHits.Clear();
+            _lastEssenceHit = false;
             _windowUntil = -1000f;
             _currentValue = 1.0;
             _entityName = null;
