@@ -67,11 +67,13 @@ namespace StrongerItems
 
         internal static void ResetRun()
         {
+            ClearBuff(_subPlayer, "重置");
             _stacks = 0;
             _until = 0f;
             _values = null;
             _badge = null;
             _playerId = 0;
+            Unsubscribe();
             _subscribedPlayerId = 0;
             _subPlayer = null;
             // _notesDone / _noteTries 不清：游戏里的旁注文本全局一次就够
