@@ -573,7 +573,7 @@ namespace StrongerItems
 
         /// <summary>
         /// 鼠标点击时读一次 EventSystem.RaycastAll（只读，不拦截点击），记日志（每局 12 次），
-        /// 命中本模组按钮时直接执行切换。
+        /// 命中本模组按钮且按钮不在最上层（收不到点击事件）时直接执行切换。
         /// </summary>
         private static void PollPointerDiag()
         {
@@ -613,7 +613,8 @@ namespace StrongerItems
 
                 if (!hitButton) return;
                 // Finds which active button the hit belongs to, either the button or one of its
-                // children, and toggles only that skull.
+                // children, and toggles only that skull, unless the button is the top hit and its
+                // own click listener will toggle it on release.
                 foreach (var kv in Buttons)
                 {
                     if (kv.Value == null) continue;
@@ -621,7 +622,7 @@ namespace StrongerItems
                     bool inside = hits.Exists(h =>
                         h.gameObject == kv.Value ||
                         (h.gameObject != null && h.gameObject.transform.IsChildOf(kv.Value.transform)));
-                    if (inside) { Toggle(kv.Key); return; }
+                    if (inside) { if (!hits[0].gameObject.transform.IsChildOf(kv.Value.transform)) Toggle(kv.Key); return; }
                 }
             }
             catch { }
