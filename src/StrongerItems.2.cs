@@ -60,8 +60,8 @@ namespace StrongerItems
         {
             try
             {
-                // The window is not consumed here, so every non-player hit that lands within 0.2 s
-                // of a player poison tick is multiplied, not only the first.
+                // The window is consumed by the first boost below, so only one non-player hit per
+                // player poison tick is multiplied.
                 if (UnityEngine.Time.unscaledTime > _tickFromPlayerUntil)
                 {
                     return;
@@ -88,6 +88,7 @@ namespace StrongerItems
                 // The multiplier compounds per copy. With Multiplier 2.0, one copy doubles the
                 // base, and three copies multiply it by 2^3 = 8. A count of 0 gives Math.Pow = 1,
                 // which leaves the damage unchanged.
+                _tickFromPlayerUntil = 0f;
                 damage.@base *= Math.Pow(Multiplier, copies);
                 _boosted++;
                 // Per-hit logging stops after 40 boosts. _boosted keeps counting for SelfCheck.
