@@ -726,8 +726,9 @@ namespace StrongerItems
         private static class SpawnEffectRunPatch
         {
             [HarmonyPrefix]
-            private static bool Prefix(SpawnEffect __instance)
+            private static bool Prefix(SpawnEffect __instance, Character __0)
             {
+                if (__0 == null || __0 != _player) return true;
                 return SkipChargingEffect(__instance);
             }
         }
@@ -736,8 +737,9 @@ namespace StrongerItems
         private static class Repeater2RunPatch
         {
             [HarmonyPrefix]
-            private static bool Prefix()
+            private static bool Prefix(Character __0)
             {
+                if (__0 == null || __0 != _player) return true;
                 return SkipChargingRepeater();
             }
         }
@@ -746,8 +748,9 @@ namespace StrongerItems
         private static class SweepAttackRunPatch
         {
             [HarmonyPrefix]
-            private static bool Prefix()
+            private static bool Prefix(Character __0)
             {
+                if (__0 == null || __0 != _player) return true;
                 return SkipChargingSweep();
             }
         }
