@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using HarmonyLib;
 using UnityEngine;
 using Characters;
@@ -351,9 +352,9 @@ namespace StrongerItems
                 catch { }
                 if (!string.IsNullOrEmpty(desc))
                 {
-                    // Plain substring match: any description containing these characters counts.
+                    // The Chinese hint is a substring match; the English hint must stand as a whole word.
                     if (desc.IndexOf(DescHintZh, StringComparison.Ordinal) >= 0) return true;
-                    if (desc.IndexOf(DescHintEn, StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                    if (Regex.IsMatch(desc, "\\b" + Regex.Escape(DescHintEn) + "s?\\b", RegexOptions.IgnoreCase)) return true;
                 }
                 return (q.name ?? string.Empty).IndexOf(ImpNameHint, StringComparison.OrdinalIgnoreCase) >= 0;
             }
