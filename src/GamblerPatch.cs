@@ -138,6 +138,8 @@ namespace StrongerItems
 		/// </summary>
 		internal static void ResetRun()
 		{
+			ClearBuff(_owner);
+			if (_badge != null) _badge.Detach();
 			_chips = 0;
 			_owner = null;
 			_values = null;
