@@ -122,6 +122,7 @@ namespace StrongerItems
         internal static void ResetRun()
         {
             _energy = 0f;
+            if (_values != null) EndState("重置", ItemCopies.CurrentPlayer());
             _stateUntil = -1f;
             _values = null;
             _gauge = null;
