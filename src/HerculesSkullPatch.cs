@@ -69,6 +69,7 @@ namespace StrongerItems
 
         internal static void ResetRun()
         {
+            SetKind(0, ItemCopies.CurrentPlayer());
             _kind = 0;
             _values = null;
             _playerId = 0;
