@@ -91,6 +91,8 @@ namespace StrongerItems
             _grade = 0;
             _headName = "?";
             _playerId = 0;
+            ClearValues(_actionOwner);
+            if (_badge != null) _badge.Detach();
             _values = null;
             _quakeDone = false;
             _chanceDone = false;
