@@ -81,12 +81,13 @@ namespace StrongerItems
         }
 
         /// <summary>
-        /// The subscription is forgotten here, so the next Tick treats the current player as new
-        /// and subscribes to it.
+        /// The subscription is dropped here, so the next Tick treats the current player as new
+        /// and subscribes to it once.
         /// </summary>
         internal static void ResetRun()
         {
             _dashPending = false;
+            if (_subscribedPlayer != null) _subscribedPlayer.onStartAction -= OnStartAction;
             _subscribedPlayerId = 0;
             _subscribedPlayer = null;
         }
