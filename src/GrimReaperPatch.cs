@@ -130,6 +130,7 @@ namespace StrongerItems
             {
                 if (_speedValues != null) _player.stat.DetachValues(_speedValues);
                 if (_harvestValues != null) _player.stat.DetachValues(_harvestValues);
+                _player.onStartAction -= OnStartAction;
             }
             _player = null;
             _speedValues = null;
