@@ -195,6 +195,12 @@ namespace StrongerItems.Tests
             var hit = new Damage(new Attacker(Game.NewEnemy()), 40, Vector2.zero, Damage.Attribute.Fixed, Damage.AttackType.Melee, Damage.MotionType.Basic);
             player.health.TakeDamage(ref hit, out _);
             Assert.Equal(20, hit.@base, 6);
+            Wield(player, "Skul");
+            Started.Pump(0.3f);
+            player.health.SetCurrentHealth(30); // hurt after the last tick's reading of 60
+            Wield(player, "Berserker");
+            Started.Pump(0.3f);
+            Assert.Equal(15, player.health.currentHealth, 6);
         }
 
         [Fact]

@@ -37,6 +37,11 @@ namespace StrongerItems.Tests
             Assert.Equal(Damage.Attribute.Magic, basic.attribute);
             Assert.Equal(Damage.Attribute.Physical, item.attribute);
             Assert.True(Started.Logged("adaptive king: 本体伤害属性 ⇒ Magic"));
+            var foe = Game.NewEnemy();
+            Bonus(foe, Cat.Percent, Kind.MagicAttackDamage, 2.0);
+            var foeHit = new HitInfo { _motionType = Damage.MotionType.Basic };
+            foe.stat.GetDamage(10, Vector2.zero, foeHit);
+            Assert.Equal(Damage.Attribute.Physical, foeHit.attribute);
         }
 
         [Fact]

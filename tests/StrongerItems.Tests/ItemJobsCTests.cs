@@ -146,6 +146,8 @@ namespace StrongerItems.Tests
             var e = Enemy(1000);
             var d = new Damage(new Attacker(p), 10, Vector2.zero, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Quintessence);
             e.health.TakeDamage(ref d, out _);
+            var skill = new Damage(new Attacker(p), 10, Vector2.zero, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Skill);
+            e.health.TakeDamage(ref skill, out _);
             Started.Pump(0.3f);
             Assert.Equal(1.02, p.stat.Get(Stat.Category.Percent, Stat.Kind.PhysicalAttackDamage), 3);
             Started.Pump(10.3f);
@@ -230,6 +232,10 @@ namespace StrongerItems.Tests
             var e = Enemy(100, new Vector3(5, 0, 0));
             e.gameObject.layer = 10;
             e.gameObject.AddComponent<BoxCollider2D>();
+            var other = Essence(p, "Fire");
+            other.activeDescription = "Deals impact damage";
+            other.Use();
+            Assert.False(e.status.burning);
             Essence(p, "Imp").Use();
             Assert.True(e.status.burning);
         }

@@ -223,6 +223,9 @@ namespace StrongerItems.Tests
             pl.GiveStatus(enemy, wound);
             pl.GiveStatus(enemy, wound);
             Assert.Equal(1.1, pl.stat.GetFinal(Stat.Kind.PhysicalAttackDamage), 6);
+            Services.Service.Instance.levelManager.ResetGame();
+            Started.Pump(0.6f);
+            Assert.Equal(1.0, pl.stat.GetFinal(Stat.Kind.PhysicalAttackDamage), 6);
         }
 
         [Fact]

@@ -62,6 +62,9 @@ namespace StrongerItems.Tests
             new Poison(e) { baseDamage = 10 }.GiveDamage(p);
             Assert.Equal(980, e.health.currentHealth, 3);
             Assert.True(Started.Logged("chimeras fang: 毒跳 ×2（1 把）-> Enemy"));
+            var d = new Damage(new Attacker(p), 10, Vector2.zero, Damage.Attribute.Fixed, Damage.AttackType.Melee, Damage.MotionType.Basic);
+            e.health.TakeDamage(ref d, out _);
+            Assert.Equal(970, e.health.currentHealth, 3);
             p.playerComponents.inventory.item.items.Clear(); // its 0.2 s window would boost later tests' hits
         }
 

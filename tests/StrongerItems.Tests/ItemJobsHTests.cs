@@ -47,6 +47,9 @@ namespace StrongerItems.Tests
             p.GiveStatus(Game.NewEnemy(), new CharacterStatus.ApplyInfo(CharacterStatus.Kind.Freeze));
             Assert.Equal(1.04, p.stat.Get(Cat.Percent, Kind.MagicAttackDamage), 6);
             Assert.True(Started.Logged("frost giants leather: froze 'Enemy' -> magic attack x1.04"));
+            Game.GiveItem(p, "FrostGiantsLeather");
+            p.GiveStatus(Game.NewEnemy(), new CharacterStatus.ApplyInfo(CharacterStatus.Kind.Freeze));
+            Assert.Equal(1.16, p.stat.Get(Cat.Percent, Kind.MagicAttackDamage), 6);
         }
 
         [Fact]
@@ -63,6 +66,12 @@ namespace StrongerItems.Tests
             Started.Pump(0.5f);
             Assert.Equal(1.1, p.stat.Get(Cat.Percent, Kind.MagicAttackDamage), 6);
             Assert.True(Started.Logged("frost witch staff: max-stack magic bonus ON"));
+            Game.GiveItem(p, "FrostWitchsStaff");
+            stack.stack = 0;
+            Started.Pump(0.5f);
+            stack.stack = 10;
+            Started.Pump(0.5f);
+            Assert.Equal(1.2, p.stat.Get(Cat.Percent, Kind.MagicAttackDamage), 6);
         }
 
         [Fact]
