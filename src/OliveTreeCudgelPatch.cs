@@ -111,7 +111,7 @@ namespace StrongerItems
                 Characters.Character pl = ItemCopies.CurrentPlayer();
                 if (pl == null || pl.stat == null) return;
 
-                int id = ((UnityEngine.Object)pl).GetInstanceID();
+                int id = pl.GetInstanceID();
                 // A different player object means the per-instance caches no longer apply. This is
                 // the same clearing as ResetRun, plus remembering the new id. AdaptiveKeys is not
                 // part of this clearing, so earlier keys keep applying.
@@ -213,7 +213,7 @@ namespace StrongerItems
             try
             {
                 // 记住该道具实例的原版刻印配置，只记第一次
-                int key = ((UnityEngine.Object)item).GetInstanceID();
+                int key = item.GetInstanceID();
                 Characters.Gear.Synergy.Inscriptions.Inscription.Key[] orig;
                 if (!Originals.TryGetValue(key, out orig))
                 {

@@ -94,7 +94,7 @@ namespace StrongerItems
                 Character player = ItemCopies.CurrentPlayer();
                 if (player == null || player.stat == null || player.ability == null) return;
 
-                int id = ((UnityEngine.Object)player).GetInstanceID();
+                int id = player.GetInstanceID();
                 // A new player instance starts with zero stacks and no bonus entry or badge, so
                 // stacks never carry over from the previous character.
                 if (id != _playerId)

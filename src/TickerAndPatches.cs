@@ -973,7 +973,7 @@ namespace StrongerItems
 
                 Weapon weapon = player.playerComponents.inventory.weapon.current;
                 // Matches on either the object name or the display name.
-                string probeName = ((UnityEngine.Object)weapon).name + "|" + weapon.displayName;
+                string probeName = weapon.name + "|" + weapon.displayName;
                 bool isKing = probeName.IndexOf("无名之王", System.StringComparison.Ordinal) >= 0
                     || probeName.IndexOf("UnknownKing", System.StringComparison.OrdinalIgnoreCase) >= 0;
                 if (!isKing)

@@ -134,7 +134,7 @@ namespace StrongerItems
 
                 // Name and display name are joined so that either one can match. The English keys
                 // match case-insensitively and the localized names match exactly.
-                string key = ((UnityEngine.Object)w).name + "|" + w.displayName;
+                string key = w.name + "|" + w.displayName;
                 _isGreat = key.IndexOf(GreatWarlockKey, StringComparison.OrdinalIgnoreCase) >= 0
                     || key.IndexOf(GreatWarlockCn, StringComparison.Ordinal) >= 0;
                 _isAbyss = key.IndexOf(AbyssMonarchKey, StringComparison.OrdinalIgnoreCase) >= 0
