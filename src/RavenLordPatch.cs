@@ -523,21 +523,11 @@ namespace StrongerItems
                 // A lifeTime of 0.5 s or less is treated as not yet set and left alone. The first
                 // few such cases trigger a field dump instead.
                 if (life <= 0.5f) { if (_compDumpReports < 3) { _compDumpReports++; DumpSuspectFields(root); } return; }   // 时长异常 ⇒ 只诊断，别动
-                bool wrote = false;
                 // Raising lifeTime to RavenLifetime lets the soldier's own countdown run on, so it
                 // expires thirty seconds after it started.
-                if (RavenBorn.ContainsKey(root))
-                {
-                    // 改写它自己的存活时间
-                    mmin.lifeTime = RavenLifetime;
-                    wrote = true;
-                }
-                if (!wrote)
-                {
-                    mmin.lifeTime = RavenLifetime;
-                    wrote = true;
-                }
-                if (wrote && _lifeWriteReports < 40)
+                // 改写它自己的存活时间
+                mmin.lifeTime = RavenLifetime;
+                if (_lifeWriteReports < 40)
                 {
                     _lifeWriteReports++;
                     Probe.Append("raven lord: ★士兵存活时间 " + life.ToString("0.##") + " -> " + (int)RavenLifetime + " 秒 ✓（只改数据、不碰对象 ✓）");
