@@ -87,7 +87,7 @@ namespace StrongerItems
         }
 
         // ========================= 介绍旁注 =========================
-        // 在各语言的同一行介绍末尾追加说明；已含「（本模组」的行不再重复追加。
+        // 在各行第 3 列（简体中文）的介绍末尾追加说明；已含「（本模组」的不再重复追加。
         static void TryNotes()
         {
             if (_notesDone || _noteTries > 40) return;
@@ -97,8 +97,8 @@ namespace StrongerItems
                 var lang = GameResources.LocalizationStringResource.instance;
                 if (lang == null) return;
                 var sets = lang.stringsByLanguage;
-                // The same row index is used in every language table.
-                int row = 3;
+                // Column 3 (Simplified Chinese) is read in every row.
+                int column = 3;
                 int knightRows = 0;
                 int swordRows = 0;
                 string kingBaseNote = "<color=#F25D1C>（本模组：本体造成伤害的属性随物理或魔法攻击较高者变化）</color>";
@@ -106,20 +106,20 @@ namespace StrongerItems
                 for (int i = 0; i < sets.Length; i++)
                 {
                     string[] strings = sets[i].strings;
-                    if (strings == null || row < 0 || row >= strings.Length) continue;
-                    string text = strings[row];
+                    if (strings == null || column < 0 || column >= strings.Length) continue;
+                    string text = strings[column];
                     // Rows already carrying the marker are skipped, so repeated runs never append
                     // twice. Texts shorter than 8 characters are also left alone.
                     if (string.IsNullOrEmpty(text) || text.Length < 8 || text.IndexOf("（本模组", StringComparison.Ordinal) >= 0) continue;
                     // Checked first, so a row matching both phrases gets the longer note.
                     if (text.IndexOf("重铸断剑并成为骑士王", StringComparison.Ordinal) >= 0)
                     {
-                        strings[row] = text + " " + kingKnightNote;
+                        strings[column] = text + " " + kingKnightNote;
                         knightRows++;
                     }
                     else if (text.IndexOf("持有圣剑时会持续消耗魔力", StringComparison.Ordinal) >= 0)
                     {
-                        strings[row] = text + " " + kingBaseNote;
+                        strings[column] = text + " " + kingBaseNote;
                         swordRows++;
                     }
                 }

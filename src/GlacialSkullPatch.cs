@@ -107,14 +107,14 @@ namespace StrongerItems
                 var lsr = GameResources.LocalizationStringResource.instance;
                 if (lsr == null) return;
                 var sbs = lsr.stringsByLanguage;
-                // Only entry 3 of each language's string table is examined.
-                int key = 3;
+                // Only column 3 (Simplified Chinese) of each row is examined.
+                int column = 3;
                 int cn = 0, fz = 0;
                 for (int i = 0; i < sbs.Length; i++)
                 {
                     var arr = sbs[i].strings;
-                    if (arr == null || key < 0 || key >= arr.Length) continue;
-                    string t = arr[key];
+                    if (arr == null || column < 0 || column >= arr.Length) continue;
+                    string t = arr[column];
                     // Texts shorter than 8 characters are skipped.
                     if (string.IsNullOrEmpty(t) || t.Length < 8) continue;
                     // Text that already carries the mod note is skipped, so a repeat pass never
@@ -128,13 +128,13 @@ namespace StrongerItems
                     if (t.IndexOf("靠近处于结冰状态的敌人", StringComparison.Ordinal) >= 0)
                     {
                         // 冰封的灵魂
-                        arr[key] = t + " <color=#F25D1C>（本模组：普通攻击或技能有 5% 几率赋予结冰；每 5 秒的范围攻击赋予结冰几率提高到 100%；对敌人施加结冰后自动在其位置释放一次划破冰河）</color>";
+                        arr[column] = t + " <color=#F25D1C>（本模组：普通攻击或技能有 5% 几率赋予结冰；每 5 秒的范围攻击赋予结冰几率提高到 100%；对敌人施加结冰后自动在其位置释放一次划破冰河）</color>";
                         fz++;
                     }
                     else
                     {
                         // 古代冰河
-                        arr[key] = t + " <color=#F25D1C>（本模组：普通攻击或技能有 3% 几率赋予结冰；每 5 秒的范围攻击赋予结冰几率提高到 50%）</color>";
+                        arr[column] = t + " <color=#F25D1C>（本模组：普通攻击或技能有 3% 几率赋予结冰；每 5 秒的范围攻击赋予结冰几率提高到 50%）</color>";
                         cn++;
                     }
                 }

@@ -783,7 +783,7 @@ namespace StrongerItems
         }
 
         /// <summary>
-        /// Scans every 0.5 s. Only entry 3 of each language array is examined, and only when it
+        /// Scans every 0.5 s. Only column 3 (Simplified Chinese) of each row is examined, and only when it
         /// contains the Chinese focus sentence, so other text is left as it is. Entries already
         /// carrying the "（本模组" marker are skipped, so repeated passes append the note only once.
         /// </summary>

@@ -200,7 +200,7 @@ namespace StrongerItems
                 var res = GameResources.LocalizationStringResource.instance;
                 if (res == null) return;
                 var byLang = res.stringsByLanguage;
-                // Only entry 3 of each language table is examined and rewritten in place.
+                // Only column 3 (Simplified Chinese) of each row is examined and rewritten in place.
                 const int idx = 3;
                 int slave = 0, swordsman = 0, warmonger = 0, demigod = 0;
                 for (int i = 0; i < byLang.Length; i++)

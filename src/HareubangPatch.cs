@@ -344,7 +344,7 @@ namespace StrongerItems
                     FieldInfo stringsField = lang.GetType().GetField("strings", instanceFlags);
                     if (stringsField == null) continue;
                     string[] strings = stringsField.GetValue(lang) as string[];
-                    // Only entry 3 of each language's string array is examined; arrays with 3 or
+                    // Only column 3 (Simplified Chinese) of each row is examined; rows with 3 or
                     // fewer entries are skipped.
                     if (strings == null || strings.Length <= 3) continue;
                     string text = strings[3];

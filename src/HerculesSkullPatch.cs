@@ -127,7 +127,7 @@ namespace StrongerItems
                 int ascetic = 0;
                 int absolute = 0;
                 var langs = res.stringsByLanguage;
-                // Only this one entry of each language table is inspected.
+                // Only column 3 (Simplified Chinese) of each row is inspected.
                 int idx = 3;
                 for (int l = 0; l < langs.Length; l++)
                 {

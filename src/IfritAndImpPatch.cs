@@ -102,8 +102,8 @@ namespace StrongerItems
                     if (lang == null) continue;
                     FieldInfo stringsField = lang.GetType().GetField("strings", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
                     string[] strings = stringsField != null ? stringsField.GetValue(lang) as string[] : null;
-                    // Only entry 3 of each language table is checked. Tables with four or fewer
-                    // entries are skipped.
+                    // Only column 3 (Simplified Chinese) of each row is checked. Rows with three or
+                    // fewer entries are skipped.
                     if (strings == null || strings.Length <= 3) continue;
                     string line = strings[3];
                     if (string.IsNullOrEmpty(line) || line.Length < 20) continue;

@@ -177,7 +177,7 @@ namespace StrongerItems
                     FieldInfo sf = pair.GetType().GetField("strings", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     if (sf == null) continue;
                     string[] arr = sf.GetValue(pair) as string[];
-                    // Only index 3 of each language's strings array is examined. Arrays with three
+                    // Only column 3 (Simplified Chinese) of each row is examined. Rows with three
                     // or fewer entries are skipped.
                     if (arr == null || arr.Length <= 3) continue;
                     string cur = arr[3];

@@ -93,8 +93,8 @@ namespace StrongerItems
         }
 
         /// <summary>
-        /// Only one entry of each language's string table is examined. A note is appended only when
-        /// that entry contains the phrases of the basic or the upgraded armor description.
+        /// Only column 3 (Simplified Chinese) of each row is examined. A note is appended only when
+        /// that text contains the phrases of the basic or the upgraded armor description.
         /// </summary>
         private static void TryNotes()
         {
@@ -105,13 +105,13 @@ namespace StrongerItems
                 var res = GameResources.LocalizationStringResource.instance;
                 if (res == null) return;
                 var langs = res.stringsByLanguage;
-                int lineIndex = 3;
+                int column = 3;
                 int doneBase = 0, doneAbs = 0;
                 for (int i = 0; i < langs.Length; i++)
                 {
                     var arr = langs[i].strings;
-                    if (arr == null || lineIndex < 0 || lineIndex >= arr.Length) continue;
-                    string cur = arr[lineIndex];
+                    if (arr == null || column < 0 || column >= arr.Length) continue;
+                    string cur = arr[column];
                     if (string.IsNullOrEmpty(cur) || cur.Length < 8) continue;
                     // The entry already carries this mod's marker, and appending again would
                     // duplicate the note.
@@ -120,7 +120,7 @@ namespace StrongerItems
                     if (cur.IndexOf("对敌人进行疾驰攻击时，6秒内", StringComparison.Ordinal) >= 0
                         && cur.IndexOf("受到的伤害减少20%", StringComparison.Ordinal) >= 0)
                     {
-                        arr[lineIndex] = cur + " " + NoteOpen +
+                        arr[column] = cur + " " + NoteOpen +
                             "疾驰即叠层（不用命中）；追踪刻印 5 层时变为绝对秘银护具" +
                             NoteClose;
                         doneBase++;
@@ -129,7 +129,7 @@ namespace StrongerItems
                     if (cur.IndexOf("使用疾驰时，6秒内", StringComparison.Ordinal) >= 0
                         && cur.IndexOf("受到的伤害减少25%", StringComparison.Ordinal) >= 0)
                     {
-                        arr[lineIndex] = cur + " " + NoteOpen +
+                        arr[column] = cur + " " + NoteOpen +
                             "疾驰即叠层（不用命中）；满层时额外 +10% 物理攻击力增幅" +
                             NoteClose;
                         doneAbs++;

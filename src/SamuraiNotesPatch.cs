@@ -6,7 +6,7 @@ namespace StrongerItems
 {
     // 给游戏里的武士旁注**追加**本模组的数值说明（头骨介绍 + 技能介绍）。
     //
-    // 在每种语言的本地化表第 3 行，按原文关键字匹配后追加说明。
+    // 在本地化表每一行的第 3 列（简体中文），按原文关键字匹配后追加说明。
     internal static class SamuraiNotesPatch
     {
         private const string Open = "<color=#F25D1C>（本模组：";
@@ -42,7 +42,7 @@ namespace StrongerItems
             var loc = GameResources.LocalizationStringResource.instance;
             if (loc == null) return;
             var byLang = loc.stringsByLanguage;
-            // Only entry 3 of each language table is examined.
+            // Only column 3 (Simplified Chinese) of each row is examined.
             int idx = 3;
             int skuWrote = 0, orbWrote = 0, impactWrote = 0, whirlwindWrote = 0;
             for (int lang = 0; lang < byLang.Length; lang++)

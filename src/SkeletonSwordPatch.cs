@@ -178,7 +178,7 @@ namespace StrongerItems
         }
 
         // ---- 头骨介绍旁注 ----
-        // 游戏自己的 GameResources.LocalizationStringResource 各语言第 3 条字符串里，
+        // 游戏自己的 GameResources.LocalizationStringResource 各行第 3 列（简体中文）里，
         // 带「破伤风」说明的那条后面补一小段橙色「（本模组：...）」。
         // 不建文本对象，不删原说明。只补一次。
         private static void TryNotes()

@@ -657,7 +657,7 @@ namespace StrongerItems
                         continue;
                     }
                     string[] strings = stringsField.GetValue(set) as string[];
-                    // Only entry 3 of each language's strings array is examined, so sets with 3 or
+                    // Only column 3 (Simplified Chinese) of each row is examined, so rows with 3 or
                     // fewer entries are skipped.
                     if (strings == null || strings.Length <= 3)
                     {
