@@ -62,7 +62,6 @@ namespace StrongerItems
         private static readonly Dictionary<int, Stat.Values> ParanoiaMarks = new Dictionary<int, Stat.Values>();
         private static readonly Dictionary<int, float> ParanoiaUntil = new Dictionary<int, float>();
         private static float _nextParanoiaAt;
-        private static float _paranoiaLastTick;
         // TheLastPresent: 每个房间最多拆 10 个。房间 instance id 变化时清零。
         private static int _lastPresentRoom;
         private static int _lastPresentClaims;
@@ -82,7 +81,8 @@ namespace StrongerItems
         internal static void ResetRun()
         {
             // Setting _player to null makes the next Tick treat the current player as new and
-            // reload stacks from PlayerPrefs.
+            // reload stacks from PlayerPrefs; its stat bundles come off first.
+            DetachBundles(_player);
             _player = null; _playerId = 0;
             _seed = 0; _ancStack = 0; _gluttonStack = 0; _bloodStack = 0;
             _readyStacks = 0; _readyUntil = 0f; _skullUntil = 0f;
@@ -205,9 +205,11 @@ namespace StrongerItems
                 var pl = ItemCopies.CurrentPlayer();
                 if (pl == null) return;
                 // A different Character instance counts as a new player. Per-player flags reset,
-                // stacks reload from PlayerPrefs and every upgrade is tuned again.
+                // stacks reload from PlayerPrefs and every upgrade is tuned again. The previous
+                // player's bundles come off first, so Tune and the Apply methods attach fresh ones.
                 if (pl != _player)
                 {
+                    DetachBundles(_player);
                     _player = pl;
                     _playerId = pl.GetInstanceID();
                     _subscribed = false;
@@ -236,7 +238,7 @@ namespace StrongerItems
                         && n != "MadmansScream" && n != "MasterOfArms" && n != "SkullOfConfusion" && n != "Trance" && n != "WaxWing"
                         && n != "Inferno" && n != "TerminalIllness"
                         && n != "BoneShield" && n != "AncientCurse" && n != "BigEater" && n != "Bloodyfest" && n != "ReadyToDie"
-                        && n != "TimeLimitedLife" && n != "TheLastPresent")
+                        && n != "TimeLimitedLife" && n != "TheLastPresent" && n != "Paranoia")
                         continue;
                     // The key includes the player instance id, so each upgrade is tuned at most
                     // once per player instance.
@@ -255,6 +257,10 @@ namespace StrongerItems
                     SaveStack("BigEater", _gluttonStack);
                     SaveStack("Bloodyfest", _bloodStack);
                 }
+                // A lost CottonBat or MadmansScream loses its bundle and its Tuned key, so a new
+                // pickup is tuned again.
+                if (!Has(pl, "CottonBat")) { Detach(ref _cottonValues, pl); Tuned.Remove(_playerId + "|CottonBat"); }
+                if (!Has(pl, "MadmansScream")) { Detach(ref _madmanValues, pl); Tuned.Remove(_playerId + "|MadmansScream"); }
                 ApplyAncient(pl);
                 ApplyGlutton(pl);
                 ApplyAgingStats(pl);
@@ -493,7 +499,7 @@ namespace StrongerItems
 
         private static void ApplyAgingStats(Character pl)
         {
-            if (!Has(pl, "Aging")) { Detach(ref _agingValues, pl); return; }
+            if (!Has(pl, "Aging")) { Detach(ref _agingValues, pl); Tuned.Remove(_playerId + "|Aging"); return; }
             if (_agingValues != null) { pl.stat.Update(); pl.stat.SetNeedUpdate(); }
         }
 
@@ -851,7 +857,6 @@ namespace StrongerItems
                     // Each hit pushes this target's expiry to 5 s after the latest pulse.
                     ParanoiaUntil[cid] = Time.time + 5f;
                 }
-                _paranoiaLastTick = Time.time;
             }
             catch { }
         }
@@ -1194,8 +1199,8 @@ namespace StrongerItems
                 var target = __instance.owner;
                 var attacker = damage.attacker.character;
 
-                // 1) Paranoia: self-damage without another attacker, and the player's hits right
-                //    after a Paranoia tick, are forced to exactly 1.
+                // 1) Paranoia: self-damage without another attacker, and the pulse's own hits
+                //    (its key), are forced to exactly 1.
                 if (Has(_player, "Paranoia"))
                 {
                     if (target == _player && (attacker == null || attacker == _player))
@@ -1203,7 +1208,7 @@ namespace StrongerItems
                         ForceOne(ref damage);
                     }
                     else if (target != _player && attacker == _player &&
-                             Time.time - _paranoiaLastTick < 0.3f)
+                             damage.key == "StrongerItems.Paranoia")
                     {
                         ForceOne(ref damage);
                     }
@@ -1353,6 +1358,13 @@ namespace StrongerItems
                 PlayerPrefs.Save();
             }
             catch { }
+        }
+
+        /// <summary>Detach every stat bundle from the given player, leaving each field null.</summary>
+        private static void DetachBundles(Character pl)
+        {
+            Detach(ref _agingValues, pl); Detach(ref _cottonValues, pl); Detach(ref _madmanValues, pl); Detach(ref _masterValues, pl); Detach(ref _skullValues, pl); Detach(ref _boneValues, pl);
+            Detach(ref _readyValues, pl); Detach(ref _timeDashValues, pl); Detach(ref _ancValues, pl); Detach(ref _gluttonValues, pl); Detach(ref _bloodValues, pl);
         }
 
         /// <summary>Detach a StatValues and recompute stats.</summary>

@@ -145,11 +145,7 @@ namespace StrongerItems
         private static Stat.Values _agingValues, _cottonValues, _madmanValues, _masterValues, _skullValues, _boneValues, _readyValues, _timeDashValues;
         private static Stat.Values _ancValues;
         private static Stat.Values _gluttonValues;
-        /// <summary>
-        /// _paranoiaLastTick is read by BeforeDamage: player hits on enemies within 0.30 s after it
-        /// are forced down to 1 damage.
-        /// </summary>
-        private static float _nextParanoiaAt, _paranoiaLastTick;
+        private static float _nextParanoiaAt;
         private static Stat.Values _bloodValues;
         /// <summary>
         /// Stack badges shown on screen; each Apply or Tick method re-attaches and updates its
@@ -348,11 +344,12 @@ namespace StrongerItems
 
         /// <summary>
         /// Clears every run-scoped counter, timer, room counter and per-enemy dictionary, and
-        /// detaches all badges. Setting _player to null forces the next Tick to reload stacks for
-        /// the new seed and subscribe again.
+        /// detaches all badges and stat bundles. Setting _player to null forces the next Tick to
+        /// reload stacks for the new seed and subscribe again.
         /// </summary>
         internal static void ResetRun()
         {
+            DetachBundles(_player);
             _player = null; _playerId = 0; _seed = 0; _ancStack = 0; _gluttonStack = 0; _bloodStack = 0; _readyStacks = 0; _readyUntil = 0; _skullUntil = 0; _mapStartedAt = 0; _mapId = 0; _cursedMapId = 0; _timeLimitedStarted = false; _timeLimitedLogged = false; _lastMapReset = 0; _timeDashValues = null; _nextLoseAt = 0;
             _lastPresentRoom = 0; _lastPresentClaims = 0; _lastPresentGiver = null; _lastPresentBlockLogged = false; _lastPresentScanAt = 0; _lastPresentInfoScanAt = 0; _subscribed = false; Tuned.Clear(); PoisonStart.Clear();
             _agingSlowScanAt = 0; _agingSlowLogged = 0;
@@ -376,9 +373,11 @@ namespace StrongerItems
                 if (pl == null) return;
                 // A new player object means a new run or character: stacks are reloaded from
                 // PlayerPrefs using the current seed, and Tuned is cleared so the new player's
-                // upgrades are tuned again.
+                // upgrades are tuned again. The previous player's bundles come off first, so Tune
+                // and the Apply helpers attach fresh ones to the new player.
                 if (pl != _player)
                 {
+                    DetachBundles(_player);
                     _player = pl; _playerId = pl.GetInstanceID(); _subscribed = false; _waxApplied = false; _seed = Data.GameData.Save.instance != null ? Data.GameData.Save.instance.randomSeed : 0;
                     _ancStack = UnityEngine.PlayerPrefs.GetInt("StrongerItems.Cursed.AncientCurse." + _seed, 0);
                     _gluttonStack = UnityEngine.PlayerPrefs.GetInt("StrongerItems.Cursed.BigEater." + _seed, 0);
@@ -394,7 +393,7 @@ namespace StrongerItems
                     string n = ug.name;
                     // Only these names are processed; names with no case in Tune, such as Inferno
                     // or Bloodyfest, are still marked in Tuned and logged once.
-                    if (n != "Aging" && n != "ContractOfDeath" && n != "CottonBat" && n != "DealWithTheDead" && n != "HeadsOrTails" && n != "MadmansScream" && n != "MasterOfArms" && n != "SkullOfConfusion" && n != "Trance" && n != "WaxWing" && n != "Inferno" && n != "TerminalIllness" && n != "BoneShield" && n != "AncientCurse" && n != "BigEater" && n != "Bloodyfest" && n != "ReadyToDie" && n != "TimeLimitedLife" && n != "TheLastPresent")
+                    if (n != "Aging" && n != "ContractOfDeath" && n != "CottonBat" && n != "DealWithTheDead" && n != "HeadsOrTails" && n != "MadmansScream" && n != "MasterOfArms" && n != "SkullOfConfusion" && n != "Trance" && n != "WaxWing" && n != "Inferno" && n != "TerminalIllness" && n != "BoneShield" && n != "AncientCurse" && n != "BigEater" && n != "Bloodyfest" && n != "ReadyToDie" && n != "TimeLimitedLife" && n != "TheLastPresent" && n != "Paranoia")
                         continue;
                     // Including the player instance id in the key means a replaced player object
                     // retunes even when upgrade names repeat.
@@ -409,7 +408,11 @@ namespace StrongerItems
                 // increments earned on the current map are saved on the next map change.
                 if (Level.Map.Instance != null && _cursedMapId != Level.Map.Instance.GetInstanceID()) { _cursedMapId = Level.Map.Instance.GetInstanceID(); SaveStack("AncientCurse", _ancStack); SaveStack("BigEater", _gluttonStack); SaveStack("Bloodyfest", _bloodStack); }
                 // All helpers run every frame; each checks its own upgrade with Has and detaches
-                // its bundle when the upgrade is gone. Paranoia is the only one gated here.
+                // its bundle when the upgrade is gone. Paranoia is the only one gated here. A lost
+                // CottonBat or MadmansScream loses its bundle and its Tuned key, so a new pickup is
+                // tuned again.
+                if (!Has(pl, "CottonBat")) { Detach(ref _cottonValues, pl); Tuned.Remove(_playerId + "|CottonBat"); }
+                if (!Has(pl, "MadmansScream")) { Detach(ref _madmanValues, pl); Tuned.Remove(_playerId + "|MadmansScream"); }
                 ApplyAncient(pl); ApplyGlutton(pl); ApplyAgingStats(pl); ApplyBlood(pl); ApplyBone(pl); ApplyMaster(pl); ApplySkull(pl); ApplyReady(pl); ApplyWax(pl); EnsureMapHook(pl); TickTimeLimited(pl); ApplyTimeDash(pl); if (Has(pl, "Paranoia")) TickParanoia(pl); TickLastPresent(pl); TickPoison(pl); TickBadges();
             }
             catch (Exception ex) { Plugin.Log?.LogError("[STRONGERITEMS] cursed upgrades tick failed: " + ex); }
@@ -608,7 +611,7 @@ namespace StrongerItems
         /// <summary>
         /// Keeps the player's Aging bundle refreshed each frame and runs the enemy slow scan at
         /// most every 0.5 s of unscaled time. When the upgrade is gone, the bundle and all enemy
-        /// slows are removed.
+        /// slows are removed, and its Tuned key too, so a new pickup is tuned again.
         /// </summary>
         private static void ApplyAgingStats(Character pl)
         {
@@ -616,6 +619,7 @@ namespace StrongerItems
             {
                 Detach(ref _agingValues, pl);
                 DetachAgingSlowAll();
+                Tuned.Remove(_playerId + "|Aging");
                 return;
             }
             if (_agingValues != null) { pl.stat.Update(); pl.stat.SetNeedUpdate(); }
@@ -736,8 +740,7 @@ namespace StrongerItems
         /// <summary>
         /// BoneShield's displayed reduction: one percent per full three bones, capped at 50%. For
         /// example, 47 bones gives 47/3 = 15 with integer division, so t = 0.85; 150 or more bones
-        /// gives 0.5. BeforeDamage separately scales the base of physical hits by the same
-        /// fraction.
+        /// gives 0.5. BeforeDamage separately scales the base of Fixed hits by the same fraction.
         /// </summary>
         private static void ApplyBone(Character pl)
         {
@@ -1102,9 +1105,6 @@ namespace StrongerItems
                     // A repeat hit keeps the existing bundle and only extends its expiry.
                     ParanoiaUntil[id] = UnityEngine.Time.time + 5f;
                 }
-                // Marks the end of this pulse; BeforeDamage compares player hits against this time
-                // using a 0.30 s window.
-                _paranoiaLastTick = UnityEngine.Time.time;
             }
             catch { }
         }
@@ -1490,9 +1490,9 @@ namespace StrongerItems
                 if (Has(_player, "Paranoia"))
                 {
                     // With Paranoia, hits on the player that have no attacker or come from the
-                    // player are reduced to 1.
+                    // player are reduced to 1, and so are the pulse's own hits on enemies (its key).
                     if (victim == _player && (attacker == null || attacker == _player)) { ForceOne(ref damage); }
-                    if (victim != _player && attacker == _player && (UnityEngine.Time.time - _paranoiaLastTick) < 0.30f) ForceOne(ref damage);
+                    if (victim != _player && attacker == _player && damage.key == "StrongerItems.Paranoia") ForceOne(ref damage);
                 }
                 // The _reentrant check keeps a hit taken during the reflect attack from starting
                 // another reflect.
@@ -1500,9 +1500,10 @@ namespace StrongerItems
                 {
                     int bone = Data.GameData.Currency.bone.balance;
                     double red = Math.Min(0.5, (bone / 3) * 0.01);
-                    // Only physical hits have their base reduced; for example, 30 bones gives red
-                    // 0.10, so a base of 40 becomes 36.
-                    if (red > 0 && damage.attribute == Damage.Attribute.Physical) damage.@base *= (1.0 - red);
+                    // Only Fixed hits have their base reduced; the TakingDamage value that ApplyBone
+                    // attaches already carries the same fraction for the others. For example, 30
+                    // bones gives red 0.10, so a base of 40 becomes 36.
+                    if (red > 0 && damage.attribute == Damage.Attribute.Fixed) damage.@base *= (1.0 - red);
                     // Reflect base is one per full three bones; for example, 47 bones gives 15.
                     // Pets and the player themselves never receive reflected damage.
                     int refl = bone / 3;
@@ -1648,6 +1649,16 @@ namespace StrongerItems
                 if (pl != null && pl.stat != null) { pl.stat.Update(); pl.stat.SetNeedUpdate(); }
             }
             catch { }
+        }
+
+        /// <summary>
+        /// Takes every stat bundle off the given player and leaves each reference null, so a new
+        /// player or run gets fresh bundles from Tune and the Apply helpers.
+        /// </summary>
+        private static void DetachBundles(Character pl)
+        {
+            Detach(ref _agingValues, pl); Detach(ref _cottonValues, pl); Detach(ref _madmanValues, pl); Detach(ref _masterValues, pl); Detach(ref _skullValues, pl); Detach(ref _boneValues, pl);
+            Detach(ref _readyValues, pl); Detach(ref _timeDashValues, pl); Detach(ref _ancValues, pl); Detach(ref _gluttonValues, pl); Detach(ref _bloodValues, pl);
         }
 
         /// <summary>

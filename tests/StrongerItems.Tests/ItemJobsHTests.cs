@@ -246,6 +246,40 @@ namespace StrongerItems.Tests
             Started.Pump(10.5f);
             Assert.Equal(1.0, p.stat.Get(Cat.Percent, Kind.TakingDamage), 6);
             Map.Instance = map;
+            // CottonBat: the crit bonus moves to a new player and comes off when the upgrade is lost.
+            Upgrade(p, "CottonBat", 1);
+            Started.Pump(0.1f);
+            var q = Game.NewPlayer();
+            q.transform.position = new Vector3(2000, 0, 0);
+            var cotton = Upgrade(q, "CottonBat", 1);
+            Started.Pump(0.1f);
+            Assert.Equal(0, p.stat.Get(Cat.PercentPoint, Kind.CriticalChance), 6);
+            Assert.Equal(0.3, q.stat.Get(Cat.PercentPoint, Kind.CriticalChance), 6);
+            q.playerComponents.inventory.upgrade.upgrades.Remove(cotton);
+            Started.Pump(0.1f);
+            Assert.Equal(0, q.stat.Get(Cat.PercentPoint, Kind.CriticalChance), 6);
+            // Paranoia: its own ability comes off; the pulse hits for 1, and a hit right after it keeps its damage (×1.3 mark).
+            var enemy = Enemy(100, new Vector3(2001, 0, 0));
+            var old = new StackableStatBonus();
+            q.ability.Add(old);
+            Upgrade(q, "Paranoia", 1).gameObject.AddComponent<StackableStatBonusComponent>()._ability = old;
+            Started.Pump(0.1f);
+            Assert.False(q.ability.Remove(old));
+            Assert.Equal(99, enemy.health.currentHealth, 6);
+            var hit = new Damage(new Attacker(q), 10, Vector2.zero, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Basic);
+            q.Attack(enemy, ref hit);
+            Assert.Equal(86, enemy.health.currentHealth, 6);
+            // BoneShield at 150 bones: a physical hit is halved once, by the TakingDamage value.
+            q.playerComponents.inventory.upgrade.upgrades.Clear();
+            int bones = Data.GameData.Currency.bone.balance;
+            Data.GameData.Currency.bone.balance = 150;
+            Upgrade(q, "BoneShield", 1);
+            Started.Pump(0.1f);
+            var blow = new Damage(new Attacker(enemy), 40, Vector2.zero, Damage.Attribute.Physical, Damage.AttackType.Melee, Damage.MotionType.Basic);
+            double health = q.health.currentHealth;
+            q.health.TakeDamage(ref blow);
+            Data.GameData.Currency.bone.balance = bones;
+            Assert.Equal(20, health - q.health.currentHealth, 6);
         }
 
         private static SweepAttack Sweep(string name, int min, int max)
@@ -270,11 +304,12 @@ namespace StrongerItems.Tests
             return q;
         }
 
-        private static void Upgrade(Character p, string name, int level)
+        private static UpgradeObject Upgrade(Character p, string name, int level)
         {
             var u = new GameObject(name).AddComponent<UpgradeObject>();
             u.level = level;
             p.playerComponents.inventory.upgrade.upgrades.Add(u);
+            return u;
         }
     }
 }
