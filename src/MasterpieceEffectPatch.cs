@@ -158,6 +158,10 @@ namespace StrongerItems
         /// is no valid reading.
         /// </summary>
         private static int _fateBeforeStack = -1;
+        /// <summary>
+        /// Gear whose discard the TryStackUp postfix last settled; its OnDestroy adds nothing more.
+        /// </summary>
+        private static Gear _fateSettledGear;
         private static int _beltProbe;
         private static int _bootProbe;
         private static int _bootArrowProbe;
@@ -836,7 +840,8 @@ namespace StrongerItems
         // ---------------------------------------------------------------
         // 渴望之杯（CupOfFate）：
         // ① TryStackUp 收到可分解的预兆刻印装备时，层数按「加之前 + 2」结算；
-        // ② 可分解的预兆刻印物品被销毁（Item.OnDestroy）时，每个杯子实例 +2 层（杯子自身和杰作刻印物品不算）。
+        // ② 玩家持有的可分解预兆刻印物品被销毁（Item.OnDestroy）时，每个杯子实例 +2 层（杯子自身、杰作刻印物品和
+        //    TryStackUp 已结算过的那件不算）。
         // ---------------------------------------------------------------
         [HarmonyPrefix]
         [HarmonyPatch(typeof(CupOfFate.Instance), "TryStackUp")]
@@ -885,6 +890,7 @@ namespace StrongerItems
                 // 5 it is still 7. It applies only to destructible gear with an Omen keyword while
                 // the player is alive and active.
                 __instance.ability.stack = before + CupStacksPerDiscard;
+                _fateSettledGear = gear;
                 if (_cupProbe < 10)
                 {
                     _cupProbe++;
@@ -912,8 +918,8 @@ namespace StrongerItems
                 {
                     return;
                 }
-                // 只算可分解的物品。
-                if (!__instance.destructible)
+                // 只算玩家持有的可分解物品（地上的物品随关卡销毁不算），TryStackUp 已结算过的那件也不再算。
+                if (!__instance.destructible || __instance.owner != _player || __instance == _fateSettledGear)
                 {
                     return;
                 }

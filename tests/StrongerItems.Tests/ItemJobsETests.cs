@@ -149,6 +149,16 @@ namespace StrongerItems.Tests
             Started.Pump(0.6f);
             // 65% HP is half of the way down to 30%: +15% of the +30% crit chance.
             Assert.Equal(0.15, pl.stat.Get(Stat.Category.PercentPoint, Stat.Kind.CriticalChance), 6);
+            // Cup of fate: a discard that TryStackUp settled, and a dropped Omen item torn down with the level, add nothing on destroy.
+            Game.GiveItem(pl, "CupOfFate");
+            var cup = new CupOfFate();
+            var omen = Game.GiveItem(pl, "OmenRing");
+            var dropped = NewItem("OmenDropped");
+            omen.keyword1 = dropped.keyword1 = Inscription.Key.Omen;
+            ((CupOfFate.Instance)pl.ability.Add(cup)).TryStackUp(omen);
+            omen.OnDestroy();
+            dropped.OnDestroy();
+            Assert.Equal(2, cup.stack);
         }
 
         [Fact]
