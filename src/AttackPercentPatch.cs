@@ -86,7 +86,7 @@ namespace StrongerItems
                             var f = t.GetField("ability", System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
                             if (f != null) ability = f.GetValue(inst);
                         }
-                        if (ability == null) continue;
+                        if (ability == null || !ProofOfFellowshipPatch.PlayerHoldsFellowship(_player, ability)) continue;
                         for (var t = ability.GetType(); t != null; t = t.BaseType)
                         {
                             var f = t.GetField("stack", System.Reflection.BindingFlags.DeclaredOnly | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);

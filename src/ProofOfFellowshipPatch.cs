@@ -15,8 +15,8 @@ namespace StrongerItems
     //
     //  * A prefix on StackableStatBonus.Instance.Refresh raises the stack for
     //    owners holding the item.
-    //  * A per-frame poll of the player's abilities raises any
-    //    StackableStatBonus instance that is below its maximum and lets it
+    //  * A per-frame poll of the player's abilities raises the item's
+    //    StackableStatBonus instance when it is below its maximum and lets it
     //    apply the new stack via UpdateStack.
     internal static class ProofOfFellowshipPatch
     {
@@ -82,7 +82,8 @@ namespace StrongerItems
                 {
                     Probe.Append("proof of fellowship: Refresh 被调用 #" + _calls + "（owner=" + (owner != null ? owner.name : "null") + "，持有友谊的证据=" + held + "）");
                 }
-                if (!held) return;
+                // Only the item's own bonus is raised, not other items' stackable bonuses.
+                if (!held || !PlayerHoldsFellowship(owner, ability)) return;
 
                 int maxStack;
                 int stack;
@@ -113,8 +114,9 @@ namespace StrongerItems
             }
         }
 
-        // True when an item in the player's inventory has the gear name in its name.
-        internal static bool PlayerHoldsFellowship(Character player)
+        // True when an item in the player's inventory has the gear name in its name and, when an
+        // ability is given, that ability sits on one of the item's ability components.
+        internal static bool PlayerHoldsFellowship(Character player, object ability = null)
         {
             try
             {
@@ -126,7 +128,8 @@ namespace StrongerItems
                 {
                     Item it = items[i];
                     if (it == null || it.name == null) continue;
-                    if (it.name.IndexOf(GearName, StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (it.name.IndexOf(GearName, StringComparison.OrdinalIgnoreCase) >= 0
+                        && (ability == null || Array.Exists(it.GetComponentsInChildren<Characters.Abilities.AbilityComponent>(true), c => c != null && c.ability == ability)))
                     {
                         return true;
                     }
@@ -147,8 +150,8 @@ namespace StrongerItems
             try
             {
                 Character player = _player;
-                // The item check gates the whole poll. Once it passes, every StackableStatBonus
-                // instance the player has is raised, not only one belonging to the item.
+                // The item check gates the whole poll. Once it passes, only the StackableStatBonus
+                // instances whose ability sits on the held item are raised.
                 if (player == null || !PlayerHoldsFellowship(player)) return;
                 CharacterAbilityManager mgr = player.ability;
                 if (mgr == null) return;
@@ -160,7 +163,7 @@ namespace StrongerItems
                     object ability = GetInnerAbility(inst);
                     int maxStack;
                     int stack;
-                    if (ability == null || !TryGetInt(ability, "maxStack", out maxStack) || !TryGetInt(ability, "stack", out stack))
+                    if (ability == null || !PlayerHoldsFellowship(player, ability) || !TryGetInt(ability, "maxStack", out maxStack) || !TryGetInt(ability, "stack", out stack))
                         continue;
 
                     // Counts instance reads, so it grows every frame while the item is held.

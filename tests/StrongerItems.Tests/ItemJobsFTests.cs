@@ -127,12 +127,17 @@ namespace StrongerItems.Tests
         public void ProofOfFellowshipPatch_OneSwapFillsAllFiveStacks()
         {
             var p = Game.NewPlayer();
-            Game.GiveItem(p, "ProofOfFellowship");
             var bonus = new StackableStatBonus { _maxStack = 5 };
+            Game.GiveItem(p, "ProofOfFellowship").gameObject.AddComponent<StackableStatBonusComponent>()._ability = bonus;
             var inst = (StackableStatBonus.Instance)p.ability.Add(bonus);
             Assert.Equal(1, bonus.stack);
             inst.Refresh();
             Assert.Equal(5, bonus.stack);
+            // Another item's stackable bonus only gains its own stack, in the prefix and in the poll.
+            var other = new StackableStatBonus { _maxStack = 5 };
+            ((StackableStatBonus.Instance)p.ability.Add(other)).Refresh();
+            Started.Pump(0.1f);
+            Assert.Equal(2, other.stack);
         }
 
         [Fact]
@@ -168,8 +173,11 @@ namespace StrongerItems.Tests
         {
             var p = Game.NewPlayer();
             Game.GiveItem(p, "Doomsday");
-            Game.GiveItem(p, "ProofOfFellowship");
-            p.ability.Add(new StackableStatBonus { _maxStack = 3, stack = 3 });
+            var fellowship = new StackableStatBonus { _maxStack = 3, stack = 3 };
+            Game.GiveItem(p, "ProofOfFellowship").gameObject.AddComponent<StackableStatBonusComponent>()._ability = fellowship;
+            // Another item's stackable bonus, added first, is not read as the item's stacks.
+            p.ability.Add(new StackableStatBonus { _maxStack = 9, stack = 9 });
+            p.ability.Add(fellowship);
             Started.Pump(0.3f);
             Assert.Equal(0.8, p.stat.Get(Stat.Category.PercentPoint, Stat.Kind.PhysicalAttackDamage), 3);
             Assert.Equal(0.8, p.stat.Get(Stat.Category.PercentPoint, Stat.Kind.MagicAttackDamage), 3);
