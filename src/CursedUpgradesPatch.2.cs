@@ -250,7 +250,7 @@ namespace StrongerItems
                 }
                 // Stacks are written to PlayerPrefs only here, once per new map instance, and not
                 // on each gain.
-                if (_cursedMapId != Map.Instance.GetInstanceID())
+                if (Map.Instance != null && _cursedMapId != Map.Instance.GetInstanceID())
                 {
                     _cursedMapId = Map.Instance.GetInstanceID();
                     SaveStack("AncientCurse", _ancStack);
