@@ -89,7 +89,7 @@ namespace StrongerItems
             _mapStartedAt = 0f; _mapId = 0; _cursedMapId = 0;
             _timeLimitedStarted = false; _timeLimitedLogged = false;
             _lastMapReset = 0f;
-            _timeDashValues = null; _nextLoseAt = 0f;
+            _nextLoseAt = 0f;
             _lastPresentRoom = 0; _lastPresentClaims = 0;
             _subscribed = false;
             Tuned.Clear(); PoisonStart.Clear(); EssenceHooked.Clear();
@@ -259,8 +259,8 @@ namespace StrongerItems
                 }
                 // A lost CottonBat or MadmansScream loses its bundle and its Tuned key, so a new
                 // pickup is tuned again.
-                if (!Has(pl, "CottonBat")) { Detach(ref _cottonValues, pl); Tuned.Remove(_playerId + "|CottonBat"); }
-                if (!Has(pl, "MadmansScream")) { Detach(ref _madmanValues, pl); Tuned.Remove(_playerId + "|MadmansScream"); }
+                if (_cottonValues != null && !Has(pl, "CottonBat")) { Detach(ref _cottonValues, pl); Tuned.Remove(_playerId + "|CottonBat"); }
+                if (_madmanValues != null && !Has(pl, "MadmansScream")) { Detach(ref _madmanValues, pl); Tuned.Remove(_playerId + "|MadmansScream"); }
                 ApplyAncient(pl);
                 ApplyGlutton(pl);
                 ApplyAgingStats(pl);

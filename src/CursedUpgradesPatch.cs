@@ -350,7 +350,7 @@ namespace StrongerItems
         internal static void ResetRun()
         {
             DetachBundles(_player);
-            _player = null; _playerId = 0; _seed = 0; _ancStack = 0; _gluttonStack = 0; _bloodStack = 0; _readyStacks = 0; _readyUntil = 0; _skullUntil = 0; _mapStartedAt = 0; _mapId = 0; _cursedMapId = 0; _timeLimitedStarted = false; _timeLimitedLogged = false; _lastMapReset = 0; _timeDashValues = null; _nextLoseAt = 0;
+            _player = null; _playerId = 0; _seed = 0; _ancStack = 0; _gluttonStack = 0; _bloodStack = 0; _readyStacks = 0; _readyUntil = 0; _skullUntil = 0; _mapStartedAt = 0; _mapId = 0; _cursedMapId = 0; _timeLimitedStarted = false; _timeLimitedLogged = false; _lastMapReset = 0; _nextLoseAt = 0;
             _lastPresentRoom = 0; _lastPresentClaims = 0; _lastPresentGiver = null; _lastPresentBlockLogged = false; _lastPresentScanAt = 0; _lastPresentInfoScanAt = 0; _subscribed = false; Tuned.Clear(); PoisonStart.Clear();
             _agingSlowScanAt = 0; _agingSlowLogged = 0;
             // Detaches live enemy slows before the ids are forgotten; otherwise those enemies
@@ -411,8 +411,8 @@ namespace StrongerItems
                 // its bundle when the upgrade is gone. Paranoia is the only one gated here. A lost
                 // CottonBat or MadmansScream loses its bundle and its Tuned key, so a new pickup is
                 // tuned again.
-                if (!Has(pl, "CottonBat")) { Detach(ref _cottonValues, pl); Tuned.Remove(_playerId + "|CottonBat"); }
-                if (!Has(pl, "MadmansScream")) { Detach(ref _madmanValues, pl); Tuned.Remove(_playerId + "|MadmansScream"); }
+                if (_cottonValues != null && !Has(pl, "CottonBat")) { Detach(ref _cottonValues, pl); Tuned.Remove(_playerId + "|CottonBat"); }
+                if (_madmanValues != null && !Has(pl, "MadmansScream")) { Detach(ref _madmanValues, pl); Tuned.Remove(_playerId + "|MadmansScream"); }
                 ApplyAncient(pl); ApplyGlutton(pl); ApplyAgingStats(pl); ApplyBlood(pl); ApplyBone(pl); ApplyMaster(pl); ApplySkull(pl); ApplyReady(pl); ApplyWax(pl); EnsureMapHook(pl); TickTimeLimited(pl); ApplyTimeDash(pl); if (Has(pl, "Paranoia")) TickParanoia(pl); TickLastPresent(pl); TickPoison(pl); TickBadges();
             }
             catch (Exception ex) { Plugin.Log?.LogError("[STRONGERITEMS] cursed upgrades tick failed: " + ex); }
